@@ -1,0 +1,333 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing.Printing;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Text;
+using System.IO.Compression;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using System.DirectoryServices;
+
+namespace Automation
+{
+	public class SocketThread
+	{
+		public delegate void ClientConnectedDelegate(object sender,SocketThread socket);
+		public event ClientConnectedDelegate ClientConnected;
+		
+		public delegate void PacketReceivedDelegate(object sender,Packet packet);
+		public event PacketReceivedDelegate PacketReceived;
+		
+		public delegate void SocketErrorDelegate(object sender,System.Exception exception);
+		public event SocketErrorDelegate SocketError;
+		
+		
+		List<byte> reading=new List<byte>();
+		List<byte> sendQH=new List<byte>();
+		List<byte[]> sendQD=new List<byte[]>();
+		
+		const int BufferSize=1024;
+		const int HeaderSize=5;//Byte-Version-UInt32
+		
+		Socket sock;
+		TcpListener ear;
+		
+		Thread thread;
+		int _wait=10;
+		bool running;
+		UInt32 szData=0;
+		
+		object key=new object();
+		
+		DateTime lastReceive;
+		
+		public struct Packet
+		{
+			public SocketThread Source;
+			public DateTime Received;
+			public byte Header;
+			public byte[] Data;
+		}
+		
+		public Socket GetSocket()
+		{
+			return sock;
+		}
+		
+		public bool Running
+		{
+			get
+			{
+				return running;
+			}
+		}
+		public IPEndPoint RemoteEndPoint
+		{
+			get
+			{
+				return (IPEndPoint)sock.RemoteEndPoint;
+			}
+		}
+		public DateTime LastReceive
+		{
+			get
+			{
+				return lastReceive;
+			}
+		}
+		public int SendQueueCount
+		{
+			get
+			{
+				int count=0;
+				lock(key)
+				{
+					count=sendQH.Count;
+				}
+				return count;
+			}
+		}
+		public object Tag{get;set;}
+		
+		public int Performance
+		{
+			get
+			{
+				int performance=0;
+				lock(key)
+				{
+					performance=_wait;
+				}
+				return performance;
+			}
+			set
+			{
+				lock(key)
+				{
+					_wait=value;
+				}
+			}
+		}
+		
+		
+		public SocketThread(Socket socket)
+		{
+			sock=socket;
+		}
+		
+		public SocketThread(TcpListener listener)
+		{
+			ear=listener;
+		}
+		
+		public static SocketThread NewConnect(string hostname,int port)
+		{
+			TcpClient tc=new TcpClient();
+			tc.Connect(hostname,port);
+			SocketThread st=new SocketThread(tc.Client);
+			st.Run();
+			return st;
+		}
+		
+		public static SocketThread NewListen(int port)
+		{
+			TcpListener tcpl=new TcpListener(IPAddress.Any,port);
+			tcpl.Start();
+			SocketThread st=new SocketThread(tcpl);
+			st.Run();
+			return st;
+		}
+		public static SocketThread NewListen(int port,IPAddress ip)
+		{
+			TcpListener tcpl=new TcpListener(ip,port);
+			tcpl.Start();
+			SocketThread st=new SocketThread(tcpl);
+			st.Run();
+			return st;
+		}
+		
+		public void Run()
+		{
+			if(!running)
+			{
+				running=true;
+				thread=new Thread(new ThreadStart(_main_loop));
+				thread.Start();
+			}else
+			throw new System.InvalidOperationException("SocketThread is already running!");
+		}
+		public void Stop()
+		{
+			lock(key)
+			{
+				if(!running)
+					return;
+				running=false;
+			}
+		}
+		public void Close()
+		{
+			if(sock!=null)
+			{
+				sock.Close();
+				sock=null;
+			}
+			if(ear!=null)
+			{
+				ear.Stop();
+				ear=null;
+			}
+		}
+		
+		public void StopAndClose()
+		{
+			try{Stop();}catch{}
+			try{Close();}catch{}
+		}
+		
+		void _main_loop()
+		{
+			bool exit=false;
+			while(!exit)
+			{
+				if(sock!=null)
+				{
+					_Receive();
+					_Send();
+				}else if(ear!=null)
+				{
+					_Listen();
+				}
+				lock(key)
+				{
+					if(!running)
+					{
+						exit=true;//We should not close the socket here since _main_loop() is a different thread from the thread that created the socket.
+					}
+					if(sock!=null && !sock.Connected)
+					{
+						running=false;
+					}
+					Thread.Sleep(_wait);
+				}
+			}
+		}
+		
+		void _Listen()
+		{
+			if(ClientConnected!=null)
+			{
+				while(ear.Pending())
+				{
+					SocketThread st=new SocketThread(ear.AcceptSocket());
+					ClientConnected(this,st);
+				}
+			}
+		}
+		
+		void _Receive()
+		{
+			try{
+				int avail=sock.Available;
+				if(avail>0)
+				{
+					byte[] data=new byte[avail>BufferSize?BufferSize:avail];
+					int read=sock.Receive(data,data.Length,SocketFlags.None);
+					if(read>0)
+					{
+						byte[] received=new byte[read];
+						Array.Copy(data,received,read);
+						reading.AddRange(received);
+						RaisePacket();
+					}
+				}
+			}catch(System.Exception ex)
+			{
+				try{Stop();}catch{}
+				try{Close();}catch{}
+				if(SocketError!=null)
+				{
+					SocketError(this,ex);
+				}
+			}
+		}
+		public void Send(byte Header,byte[] Data)
+		{
+			lock(key)
+			{
+				sendQH.Add(Header);
+				sendQD.Add(Data);
+			}
+		}
+		void _Send()
+		{
+			int count_requests=0;
+			byte tryheader;
+			byte[] trydata;
+			lock(key)
+			{
+				count_requests=sendQH.Count;
+			}
+			while(count_requests > 0)
+			{
+				count_requests--;
+				lock(key)
+				{
+					if(sendQH.Count==0)
+						break;
+					tryheader=sendQH[0];
+					trydata=sendQD[0];
+					sendQH.RemoveAt(0);
+					sendQD.RemoveAt(0);
+				}
+				try{
+					_Send(tryheader,trydata);
+				}catch(Exception ex)
+				{
+					if(SocketError!=null)
+					{
+						SocketError(this,ex);
+					}
+				}
+			}
+		}
+		void _Send(byte Header,byte[] Data)
+		{
+			byte[] body=new byte[5+Data.Length];
+			body[0]=Header;
+			Array.Copy(BitConverter.GetBytes((UInt32)Data.Length),0,body,1,4);
+			Array.Copy(Data,0,body,5,Data.Length);
+			sock.Send(body,body.Length,SocketFlags.None);
+		}
+		void RaisePacket()
+		{
+			bool go_on=(PacketReceived==null?false:true);
+			while(go_on)
+			{
+				if(szData==0 && reading.Count > 5)
+				{
+					szData=BitConverter.ToUInt32(reading.GetRange(0,5).ToArray(),1);
+				}
+				if(szData>0 && reading.Count >= szData+5)
+				{
+					Packet pkt=new Packet();
+					pkt.Source=this;
+					pkt.Received=DateTime.Now;
+					pkt.Data=reading.GetRange(5,(int)szData).ToArray();
+					pkt.Header=reading[0];
+					lastReceive=DateTime.Now;
+					reading.RemoveRange(0,(int)szData+5);
+					szData=0;
+					if(PacketReceived!=null)
+					{
+						PacketReceived(this,pkt);
+					}
+				}else{
+					go_on=false;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,166 @@
+using System;
+using System.Text;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using Automation;
+namespace Automation_Internals
+{
+	public class Package:IDisposable
+	{
+		public string GUID{get;set;}
+		public string Script{get;set;}  
+		public string PreHTML{get;set;}
+		
+		public WeeAppInfo AppInfo=new WeeAppInfo();
+		public Dictionary<string,object> Attributes=new Dictionary<string, object>();
+		
+		public byte[] embeddedResourceData;
+		public object[] referencedDLLs;
+		public Package(string guid,string _script,string _html,Automation.WeeAppInfo _info,Dictionary<string,object> _attributes,byte[] _embeddedResourceData,object[] _referencedDLLs)
+		{
+			GUID=guid;
+			Script=_script;
+			AppInfo=_info;
+			PreHTML=_html;
+			foreach(KeyValuePair<string,object> e in _attributes)
+			{
+				Attributes.Add(e.Key,e.Value);
+			}
+			embeddedResourceData=_embeddedResourceData;
+			referencedDLLs=_referencedDLLs;
+		}
+		public Package(string filename)
+		{
+			_loadFile(filename);
+		}
+		public Package(Stream strm)
+		{
+			_loadStream(strm);
+		}
+		public Package(byte[] data)
+		{
+			_loadBytes(data);
+		}
+		
+		void _loadFile(string filename)
+		{
+			FileStream fs=new FileStream(filename,FileMode.Open,FileAccess.Read);
+			_loadStream(fs);
+			fs.Close();
+			fs.Dispose();
+		}
+		void _loadBytes(byte[] data)
+		{
+			MemoryStream fs=new MemoryStream(data);
+			_loadStream(fs);
+			fs.Close();
+			fs.Dispose();
+		}
+		void _loadStream(Stream strm)
+		{
+			GZipStream gs=new GZipStream(strm,CompressionMode.Decompress,true);
+			byte[] sData=new byte[4];
+			
+			gs.Read(sData,0,4);
+			int size=BitConverter.ToInt32(sData,0);
+			byte[] uuidData=new byte[size];
+			gs.Read(uuidData,0,size);
+			string uuid=Encoding.UTF8.GetString(uuidData);
+			GUID=uuid;
+			
+			byte[] password=InBuilt.PasswordToKey(GUID);
+			
+			gs.Read(sData,0,4);
+			size=BitConverter.ToInt32(sData,0);
+			byte[] scriptData=new byte[size];
+			gs.Read(scriptData,0,size);
+			scriptData=InBuilt.EncryptData(scriptData,password);
+			string script=Encoding.UTF8.GetString(scriptData);
+			Script=script;
+			
+			if(gs.ReadByte()==(int)1)
+			{
+				gs.Read(sData,0,4);
+				size=BitConverter.ToInt32(sData,0);
+				byte[] htmlData=new byte[size];
+				gs.Read(htmlData,0,size);
+				htmlData=InBuilt.EncryptData(htmlData,password);
+				string html=Encoding.UTF8.GetString(htmlData);
+				PreHTML=html;
+			}
+			
+			gs.Read(sData,0,4);
+			size=BitConverter.ToInt32(sData,0);
+			embeddedResourceData=new byte[size];
+			gs.Read(embeddedResourceData,0,size);
+			embeddedResourceData=InBuilt.EncryptData(embeddedResourceData,password);
+			
+			Attributes=(Dictionary<string,object>)Serializer.DeSerializeObject(gs);
+			
+			if(gs.ReadByte()==255)
+			{
+				referencedDLLs=(object[])Serializer.DeSerializeObject(gs);
+			}
+			
+			gs.Close();
+			gs.Dispose();
+		}
+		public void Save(string filename)
+		{
+			FileStream strmFile=new FileStream(filename,FileMode.Create,FileAccess.Write);
+			Save(strmFile);
+			strmFile.Close();
+			strmFile.Dispose();
+		}
+		public void Save(Stream toStream)
+		{
+			GZipStream gs=new GZipStream(toStream,CompressionMode.Compress,true);
+			byte[] uuid=Encoding.UTF8.GetBytes(GUID);
+			WriteToStream(gs,BitConverter.GetBytes(uuid.Length));
+			WriteToStream(gs,uuid);
+			byte[] password=InBuilt.PasswordToKey(GUID);
+			byte[] script=Encoding.UTF8.GetBytes(Script);
+			WriteToStream(gs,BitConverter.GetBytes(script.Length));
+			WriteToStream(gs,InBuilt.EncryptData(script,password));
+			if(PreHTML!=null)
+			{
+				gs.WriteByte((byte)1);
+				byte[] html=Encoding.UTF8.GetBytes(PreHTML);
+				WriteToStream(gs,BitConverter.GetBytes(html.Length));
+				WriteToStream(gs,InBuilt.EncryptData(html,password));
+			}
+			else
+			{
+				gs.WriteByte((byte)0);
+			}
+			WriteToStream(gs,BitConverter.GetBytes(embeddedResourceData.Length));
+			WriteToStream(gs,InBuilt.EncryptData(embeddedResourceData,password));
+			
+			Serializer.SerializeObject(gs,Attributes);
+			
+			if(referencedDLLs!=null){
+				gs.WriteByte((byte)255);
+				Serializer.SerializeObject(gs,referencedDLLs);
+			}else{
+				gs.WriteByte((byte)DateTime.Now.Second);
+			}
+			
+			gs.Close();
+			gs.Dispose();
+		}
+		void WriteToStream(Stream strm,byte[] data)
+		{
+			strm.Write(data,0,data.Length);
+		}
+		public void Dispose()
+		{
+			Attributes.Clear();
+			embeddedResourceData=null;
+			referencedDLLs=null;
+			GUID=null;
+			Script=null;
+			PreHTML=null;
+		}
+	}
+}
