@@ -5,7 +5,6 @@ using System.Text;
 namespace Automation {
     using System.DirectoryServices;
     using System.Security.Principal;
-    using Translator;	// reference to WeeScript.dll or WeeScript.lib
 
     public static class ADBrowser {
         /// <summary>

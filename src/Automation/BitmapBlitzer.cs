@@ -60,6 +60,15 @@ namespace Automation{
             while (X >= Width) { X -= Width; Y++; }
         }
 
+        /// <summary>
+        /// Advances one byte; at a pixel's end AtByte returns to 0 and X moves on, wrapping into Y.
+        /// </summary>
+        public void Increment() {
+            ptr++;
+            ABS++;
+            if (++S == stride) { S = 0; if (++X == Width) { X = 0; Y++; } }
+        }
+
         public byte Read() { byte ret = (*ptr); Increment(); return ret; }
 
         public byte Peek() { return (*ptr); }

@@ -1,0 +1,6 @@
+namespace Automation
+{
+	public enum ChangeIndicator { Unchanged, Modified }
+	public enum OverwriteMode { Overwrite, DoNotOverwrite, OverwriteIfNewer, OverwriteIfLarger }
+	public enum FtpListOption { FilesAndFolders, Files, Folders }
+}
