@@ -146,7 +146,7 @@ namespace Automation_Internals {
 						}
 						wtr.WriteLine(tabs+"</"+kind+">");
 					}else{
-						string val = kvp.Value.WrappedObject.ToString();
+						string val = StringToXml(kvp.Value.WrappedObject.ToString());
 						// Multi-line values are placed on their own lines between the tags.
 						if(val.Contains("\r")){
 							wtr.Write(Newline + val + Newline + tabs + "</"+kind+">\r\n");

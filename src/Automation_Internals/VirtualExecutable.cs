@@ -185,7 +185,7 @@ namespace Automation_Internals
                     // Relative paths in the script resolve against the executable's folder.
                     Directory.SetCurrentDirectory(Application.StartupPath);
                     _create_Interpretor();
-                    WeeScript.SetVariable("args", args);
+                    WeeScript.SetVariable("args", args, true);
                     Script    = new ScriptEventManager(WeeScript);
                     ReadScript(exepath, Script, out AppInfo);
                     Script.ThrowErrorOnNoEventFound = true;

@@ -570,6 +570,11 @@ namespace Drabevan.Reflection
                 }
             }
 
+            if (ProtectedVariables.Contains(s1))
+            {
+                throw new AccessViolationException(s1 + " is a protected system variable and cannot be overwritten");
+            }
+
             string[] ArrayDimensions = null;
             //handle array index setting
             if (s1.EndsWith("]"))
@@ -841,7 +846,8 @@ namespace Drabevan.Reflection
                 args.Add(InterpretValue(array[i]));
             }
 
-            target.Execute("SetValue", args.ToArray());
+            if (target.HasMember("SetValue")) { target.Execute("SetValue", args.ToArray()); }
+            else { args.RemoveAt(0); args.Add(val); target.Execute("set_Item", args.ToArray()); } //lists and dictionaries set through their indexer
         }
 
         private void Interpret_MethodCall(string scriptLine, ref Reflected context)
@@ -975,6 +981,7 @@ namespace Drabevan.Reflection
 
                         int myLineNo = state.LineNumber;
                         int blockLineNo = state.CurrentBlock.LineNumber + 1; //can have code on the same line, too.
+                        CodeBlock closing = state.CurrentBlock;
 
                         #region while
                         if (state.CurrentBlock.BlockType == CodeBlockType._while)
@@ -1063,7 +1070,10 @@ namespace Drabevan.Reflection
                         }
                         #endregion
 
-                        state.ExecutingBlocks.RemoveAt(state.ExecutingBlocks.Count - 1);
+                        //a break inside a repeated pass may already have removed this block, and the braces it left to skip were never reached
+                        int closingIdx = state.ExecutingBlocks.IndexOf(closing);
+                        if (closingIdx > -1) { state.ExecutingBlocks.RemoveRange(closingIdx, state.ExecutingBlocks.Count - closingIdx); }
+                        state.BlocksSkipped = 0;
                     }
                 }
                 else
