@@ -429,6 +429,7 @@ namespace Automation
                                     aoa +
                                     ltext.Substring(lt_word_replace_at + lt_word.Length);
                                 ltextchars = ltext.ToCharArray();
+                                i += aoa.Length - lt_word.Length;
                             }
                         }
                     }

@@ -55,8 +55,8 @@ namespace Automation {
         public string Filename {
             get {
                 if (_filename == null) return null;
-                if (!_filename.StartsWith("\\\\")) {
-                    // A path that is neither UNC nor drive-rooted (for example "C:\x") is resolved
+                if (!_filename.StartsWith("\\\\") && !_filename.StartsWith("/")) {
+                    // A path that is neither UNC, rooted at "/", nor drive-rooted (for example "C:\x") is resolved
                     // against the current directory on each read, so the result changes if the
                     // working directory changes.
                     if (_filename.Length <= 3 || _filename.Substring(1, 2) != ":\\") {
@@ -156,7 +156,7 @@ namespace Automation {
             if (Data != null) {
                 // Appending writes into a copy of Data; the object sees the change only after
                 // CloseOutputStream.
-                if (Append) { TempStream = new MemoryStream(Data); TempStream.Position = TempStream.Length; }
+                if (Append) { TempStream = new MemoryStream(); TempStream.Write(Data, 0, Data.Length); }
                 else TempStream = new MemoryStream();
                 return TempStream;
             } else if (Filename != null) {
