@@ -185,7 +185,7 @@ namespace Automation
                     // Only 150 (data connection opening) is treated as success for a listing.
                     if (rspMessage.Split(' ')[0] == "150") {
                         List<FtpFile> found = new List<FtpFile>();
-                        String[] lines = directoryRaw.Split('\n');
+                        String[] lines = directoryRaw.Replace("\r", "").Split('\n');
                         foreach (String l in lines) {
                             // Skips blank lines and the "total N" header that Unix listings print.
                             if (l.Length > 0 && !l.StartsWith("total")) {
@@ -322,8 +322,8 @@ namespace Automation
                 String rspMessage = response.StatusDescription;
                 response.Close();
 
-                // 250 (requested action completed) is the only success code for delete, mkdir and
-                // rename.
+                // 250 (requested action completed) is the only success code for delete and rename;
+                // mkdir answers 257 (pathname created).
                 if (rspMessage.Split(' ')[0] == "250") {
                     return true;
                 } else {
@@ -353,7 +353,7 @@ namespace Automation
                 FtpWebResponse response = (FtpWebResponse)request.GetResponse();
                 String rspMessage = response.StatusDescription;
                 response.Close();
-                if (rspMessage.Split(' ')[0] == "250") {
+                if (rspMessage.Split(' ')[0] == "257") {
                     return true;
                 } else {
                     LastError = new Exception("FTP Server Gave Response: " + rspMessage);
