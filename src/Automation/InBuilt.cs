@@ -230,13 +230,13 @@ namespace Automation
             Process p = Process.Start(pi);
 
             string output = "";
-            while (!p.HasExited)
+            do
             {
                 string current = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 output += current.Replace("\r\r", "\r\n");
                 if (current.Length > 0) Write(current);
                 Application.DoEvents();
-            }
+            } while (!p.HasExited);
             return output;
         }
         /// <summary>
@@ -262,7 +262,7 @@ namespace Automation
             string output = "";
             DateTime TimeoutEstimate = DateTime.Now;
             if (TimeoutSeconds > 0) TimeoutEstimate = TimeoutEstimate.AddSeconds(TimeoutSeconds);
-            while (!p.HasExited)
+            do
             {
                 string current = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 output += current.Replace("\r\r", "\r\n");
@@ -271,7 +271,7 @@ namespace Automation
                 {
                     break;
                 }
-            }
+            } while (!p.HasExited);
             return output;
         }
         public static void Rename(string original_filename, string new_filename)
