@@ -52,7 +52,14 @@ namespace Automation
 			Graphics g=e.Graphics;
 			foreach(PrinterElement elem in Printing[Index].Elements)
 			{
-				
+				g.FillRectangle(new SolidBrush(elem.BackColor),elem.Bounds);
+				Rectangle inner=new Rectangle(elem.Bounds.X+elem.Padding.Left,elem.Bounds.Y+elem.Padding.Top,elem.Bounds.Width-elem.Padding.Left-elem.Padding.Right,elem.Bounds.Height-elem.Padding.Top-elem.Padding.Bottom);
+				if(elem.Image!=null)
+					g.DrawImage(elem.Image,elem.ImageResizeToFit?(RectangleF)inner:Draw.Align(inner,elem.Image.Size,elem.ImageAlignment));
+				if(elem.Text!=null)
+					g.DrawString(elem.Text,elem.Font??InBuilt.GetDefaultFont(),new SolidBrush(elem.ForeColor),inner,new StringFormat{Alignment=elem.TextAlignment});
+				if(elem.BorderWidth>0)
+					g.DrawRectangle(new Pen(elem.BorderColor,elem.BorderWidth),elem.Bounds);
 			}
 			Index++;
 			e.HasMorePages=Index<Printing.Length;
