@@ -161,9 +161,9 @@ namespace Automation {
                 }
             }
             if (pc.Contains("userAccountControl")) {
-                // The cast assumes the first value is boxed as an int; when the attribute is
+                // The value may come boxed as an int or as a string; when the attribute is
                 // absent, uac stays 0 and both flags read false.
-                uac = (int)pc["userAccountControl"][0];
+                uac = Convert.ToInt32(pc["userAccountControl"][0]);
             }
         }
         /// <summary>
