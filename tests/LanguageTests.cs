@@ -82,9 +82,11 @@ var l1 = l[1]
 var d = new Dictionary<string,int>()
 d.Add(""k"", 3)
 d[""k""] = 4
+d[""k""] += 3
 var dk = d[""k""]
 var arr = l.ToArray()
 arr[0] = ""un""
+arr[0] += ""e""
 var a0 = arr[0]
 var f = new Form()
 f.Text = ""x""
@@ -102,8 +104,8 @@ var count = l.Count");
             Assert.Equal("abcd", s.GetVariable("sb").ToString());
             Assert.Equal("", s.GetVariable("empty").ToString());
             Assert.Equal("deux", s.GetVariable("l1"));
-            Assert.Equal(4, s.GetVariable("dk"));
-            Assert.Equal("un", s.GetVariable("a0"));
+            Assert.Equal(7, s.GetVariable("dk"));
+            Assert.Equal("une", s.GetVariable("a0"));
             var form = (Form)s.GetVariable("f");
             Assert.Equal(300, s.GetVariable("w"));
             Assert.Equal("withed", form.Text);

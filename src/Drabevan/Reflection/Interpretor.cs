@@ -846,8 +846,13 @@ namespace Drabevan.Reflection
                 args.Add(InterpretValue(array[i]));
             }
 
+            if (op != '=')
+            {
+                object[] index = args.GetRange(1, args.Count - 1).ToArray();
+                args[0] = Reflector.UseOperator(target.HasMember("SetValue") ? target.Execute("GetValue", index) : target.GetItem("Item", index), val, op);
+            }
             if (target.HasMember("SetValue")) { target.Execute("SetValue", args.ToArray()); }
-            else { args.RemoveAt(0); args.Add(val); target.Execute("set_Item", args.ToArray()); } //lists and dictionaries set through their indexer
+            else { args.Add(args[0]); args.RemoveAt(0); target.Execute("set_Item", args.ToArray()); } //lists and dictionaries set through their indexer
         }
 
         private void Interpret_MethodCall(string scriptLine, ref Reflected context)
