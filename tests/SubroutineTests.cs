@@ -96,8 +96,8 @@ namespace Tests
             }
             finally { WeeThread.MaximumConcurrentThreads = cap; }
 
-            var hanging = Start(1, 60000);
-            WeeThread.TerminateAll();
+            var s = Packer.Run("#main=\r\nvar p = new List<object>()\r\np.Add(1)\r\np.Add(60000)\r\nvar t = new WeeThread(\"square\", p.ToArray(), nothing)\r\n" + Square);
+            var hanging = (WeeThread)s.GetVariable("t");
             hanging.GetUnderlyingThread().Join(5000);
             Assert.False(hanging.GetUnderlyingThread().IsAlive);
         }
