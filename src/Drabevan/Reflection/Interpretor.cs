@@ -846,12 +846,13 @@ namespace Drabevan.Reflection
                 args.Add(InterpretValue(array[i]));
             }
 
+            bool isArray = target.HasMember("SetValue");
             if (op != '=')
             {
                 object[] index = args.GetRange(1, args.Count - 1).ToArray();
-                args[0] = Reflector.UseOperator(target.HasMember("SetValue") ? target.Execute("GetValue", index) : target.GetItem("Item", index), val, op);
+                args[0] = Reflector.UseOperator(isArray ? target.Execute("GetValue", index) : target.GetItem("Item", index), val, op);
             }
-            if (target.HasMember("SetValue")) { target.Execute("SetValue", args.ToArray()); }
+            if (isArray) { target.Execute("SetValue", args.ToArray()); }
             else { args.Add(args[0]); args.RemoveAt(0); target.Execute("set_Item", args.ToArray()); } //lists and dictionaries set through their indexer
         }
 
