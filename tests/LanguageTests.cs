@@ -79,7 +79,7 @@ l.Add(""one"")
 l.Add(""two"")
 l[1] = ""deux""
 var l1 = l[1]
-var d = new Dictionary<string,int>()
+var d = new Dictionary<string, int>()
 d.Add(""k"", 3)
 d[""k""] = 4
 d[""k""] += 3
@@ -91,6 +91,8 @@ var a0 = arr[0]
 var f = new Form()
 f.Text = ""x""
 var w = f.Size.Width
+f.Controls.Add(new Label())
+f.Controls[0].Text = ""label""
 with(f) {
 .Text = ""withed""
 .Width = 222
@@ -109,6 +111,7 @@ var count = l.Count");
             var form = (Form)s.GetVariable("f");
             Assert.Equal(300, s.GetVariable("w"));
             Assert.Equal("withed", form.Text);
+            Assert.Equal("label", form.Controls[0].Text);
             Assert.Equal(222, form.Width);
             Assert.Equal(MessageBoxButtons.OK, s.GetVariable("mb"));
             Assert.Equal(0, s.GetVariable("count"));
@@ -153,6 +156,13 @@ down = down & j
 var rep = 0
 repeat(4) {
 rep++
+}
+var n = 0
+repeat(n) {
+rep += 10
+}
+repeat(0) {
+rep += 100
 }
 var l = new List<string>()
 var fe = """"
@@ -222,13 +232,18 @@ var bad = 1 / nothing
 caught = ""not""
 } catch(ex) {
 caught = ex.GetType().Name
+}
+try {
+var parsed = Int32.Parse(""x"")
+} catch(ex) {
+caught = caught & "" "" & ex.GetType().Name
 }");
             Assert.Equal(2, s.GetVariable("b1"));
             Assert.Equal("11", s.GetVariable("b2"));
             Assert.Equal("1", s.GetVariable("b3"));
             Assert.Equal("1112", s.GetVariable("b4"));
             Assert.Equal("123", s.GetVariable("b5"));
-            Assert.Equal("NullReferenceException", s.GetVariable("caught"));
+            Assert.Equal("NullReferenceException FormatException", s.GetVariable("caught"));
         }
 
         [Fact]
@@ -263,8 +278,16 @@ if(1 == 1 AND (2 == 3 OR 3 == 3)) { c = c & ""y"" }
 if(1 == 2 && 2 == 2) { c = c & ""!"" }
 if(2 < 1) { c = c & ""!"" }
 if(""ABC"" ~= ""abd"") { c = c & ""!"" }
-if(""hello"" MATCHES ""x*"") { c = c & ""!"" }");
-            Assert.Equal("abcdefghijklmnopqrstuvwxy", s.GetVariable("c"));
+if(""hello"" MATCHES ""x*"") { c = c & ""!"" }
+var h = 0.5 * 4
+if(h != 2) { c = c & ""!"" }
+if(h NOT 2) { c = c & ""!"" }
+if(h ISNOT 2) { c = c & ""!"" }
+if(h != 3) { c = c & ""z"" }
+if(""ab"" MATCHES ""*b*a*"") { c = c & ""!"" }
+if(""ab"" MATCHES ""ab*b"") { c = c & ""!"" }
+if(""abc"" MATCHES ""a*c"") { c = c & ""A"" }");
+            Assert.Equal("abcdefghijklmnopqrstuvwxyzA", s.GetVariable("c"));
         }
 
         [Fact]

@@ -606,8 +606,8 @@ namespace Drabevan.Reflection
 
             for (int i = 1; i < parts.Length - 1; i++)
             {
-                //get the nested objects
-                refl = new Reflected(refl.GetValue(parts[i]));
+                //get the nested objects, an indexed one through the interpreter as the first part
+                refl = new Reflected(parts[i].EndsWith("]") ? InterpretObject(ref refl, parts[i]) : refl.GetValue(parts[i]));
             }
 
             if (ArrayDimensions != null)
@@ -1148,7 +1148,9 @@ namespace Drabevan.Reflection
                         cb.BlockType = CodeBlockType._for;
                         cb._Enumerator = new Reflected(InterpretValue(condition));
                         cb.Condition = "_REPEATER" + state.ExecutingBlocks.Count.ToString("00");
-                        Variables[cb.Condition] = new Reflected(1);
+                        int times = Int32.Parse(cb._Enumerator.WrappedObject.ToString());
+                        cb.Skipped = times < 1; //no pass at all, and the counter already stands at its end
+                        Variables[cb.Condition] = new Reflected(Math.Min(1, times));
                         state.ExecutingBlocks.Add(cb);
                     }
                     else if (blockType == "for")
@@ -1791,6 +1793,10 @@ namespace Drabevan.Reflection
                                         else if (comp == "!=" || comp == "NOT" || comp == "ISNOT")
                                         {
                                             if (left == null || right == null) { return left != right; }
+                                            else if (ObjectIsNumber(left) && ObjectIsNumber(right))
+                                            {
+                                                return double.Parse(left.ToString()) != double.Parse(right.ToString());
+                                            }
                                             else
                                             {
                                                 return !left.Equals(right);
@@ -1922,8 +1928,9 @@ namespace Drabevan.Reflection
             {
                 if (parts[i].Length > 0)
                 {
-                    idx = inp.IndexOf(parts[i], 0);
+                    idx = inp.IndexOf(parts[i], idx);
                     if (idx == -1) { return false; }
+                    idx += parts[i].Length;
                 }
             }
 

@@ -358,7 +358,7 @@ namespace Drabevan.Reflection {
 							precedence--;
 							if(precedence == 0){
 								string arg = name.Substring(junk+1,i-junk-1);
-								typeArgs.Add(FindObjectType(arg));
+								typeArgs.Add(FindObjectType(arg.Trim()));
 								junk = i;
 								// Setting i past the end ends the loop once the outer closing '>'
 								// has been found.
@@ -370,7 +370,7 @@ namespace Drabevan.Reflection {
 						case ',' : 
 							if(precedence == 1){
 								string arg = name.Substring(junk+1,i-junk-1);
-								typeArgs.Add(FindObjectType(arg));
+								typeArgs.Add(FindObjectType(arg.Trim()));
 								junk = i;
 							}
 							break;
@@ -823,7 +823,11 @@ namespace Drabevan.Reflection {
 		/// Static or Public flag is used as given.
 		/// </summary>
 		public static object ExecuteStatic(Type type, string method, object[] parameters){
-			return type.InvokeMember(method, BindingFlags.InvokeMethod, null, type, parameters);
+			try{
+				return type.InvokeMember(method, BindingFlags.InvokeMethod, null, type, parameters);
+			}catch(TargetInvocationException tex){
+				throw tex.InnerException;
+			}
 		}
 	}
 }
