@@ -57,8 +57,12 @@ namespace Tests
         public void ThreadsRunSubsAndHandBackValues()
         {
             var s = Packer.Run("#main=\r\nvar p = new List<object>()\r\np.Add(4)\r\np.Add(10)\r\nvar rn = new List<string>()\r\nrn.Add(\"sq\")\r\n" +
-                "var t = new WeeThread(\"square\", p.ToArray(), rn.ToArray())\r\nt.AwaitCompletion()\r\nvar sq = t.GetReturn(\"sq\")\r\n" + Square);
+                "var t = new WeeThread(\"square\", p.ToArray(), rn.ToArray())\r\nt.AwaitCompletion()\r\nvar sq = t.GetReturn(\"sq\")\r\n" +
+                "p.Clear()\r\np.Add(6)\r\np.Add(600)\r\nvar t6 = new WeeThread(\"square\", p.ToArray(), rn.ToArray())\r\np.Clear()\r\np.Add(7)\r\np.Add(100)\r\nvar t7 = new WeeThread(\"square\", p.ToArray(), rn.ToArray())\r\n" +
+                "t6.AwaitCompletion()\r\nvar sq6 = t6.GetReturn(\"sq\")\r\nt7.AwaitCompletion()\r\nvar sq7 = t7.GetReturn(\"sq\")\r\n" + Square);
             Assert.Equal(16, s.GetVariable("sq"));
+            Assert.Equal(36, s.GetVariable("sq6"));
+            Assert.Equal(49, s.GetVariable("sq7"));
 
             WeeThread.Write_ThreadSafe_Integer("done", 0);
             var slow = Start(3, 400);

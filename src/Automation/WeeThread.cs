@@ -146,6 +146,7 @@ namespace Automation
             try
             {
                 app.RunSub((string)((object[])param)[0], (object[])((object[])param)[1], true);
+                RetrieveValues();
             }
             catch (Exception E)
             {
@@ -262,12 +263,12 @@ namespace Automation
         }
 
         /// <summary>
-        /// Output values are read only once, after the thread stops and only when return names were
-        /// given.
+        /// Output values are read only once, and only when return names were given: on the thread
+        /// itself as soon as its sub returns them, as they are kept for the thread that returned them.
         /// </summary>
         private void RetrieveValues()
         {
-            if (outValues == null && this.t.ThreadState == System.Threading.ThreadState.Stopped && outParams != null)
+            if (outValues == null && (Thread.CurrentThread == this.t || this.t.ThreadState == System.Threading.ThreadState.Stopped) && outParams != null)
             {
                 outValues = new object[outParams.Length];
                 for (int a = 0; a < outParams.Length; a++)

@@ -320,22 +320,22 @@ namespace Automation_Internals
 
         /// <summary>
         /// Values are appended in pairs, so names and values stay index-aligned. Duplicate names
-        /// are kept.
+        /// are kept. Each name is kept under the thread that returns it, the one running the sub.
         /// </summary>
         public void ReturnSub(System.Collections.Generic.List<string> ParamNames, System.Collections.Generic.List<object> ParamValues) {
             lock (subLock) {
-                ReturnParamNames.AddRange(ParamNames);
+                ReturnParamNames.AddRange(ParamNames.ConvertAll(name => Thread.CurrentThread.ManagedThreadId + ":" + name));
                 ReturnParamValues.AddRange(ParamValues);
             }
         }
 
         /// <summary>
-        /// Each value can be read only once. With duplicate names, the earliest value still held is
-        /// returned first.
+        /// Each value can be read only once, on the thread that returned it. With duplicate names,
+        /// the earliest value still held is returned first.
         /// </summary>
         public object GetReturnValue(string param) {
             lock (subLock) {
-                int index = ReturnParamNames.IndexOf(param);
+                int index = ReturnParamNames.IndexOf(Thread.CurrentThread.ManagedThreadId + ":" + param);
                 if (index == -1)
                     throw new ArgumentOutOfRangeException(
                         "No return value called \"" + param + "\" was parsed by the previously executed sub-routine, or it has already been retrieved");
