@@ -27,10 +27,12 @@ namespace Tests
             Assert.Equal("Don't Stop", InBuilt.Capitalise("don't stop"));
             Assert.Equal("This is an apple. Then a car. I don't know.", InBuilt.Punctuate("this is a apple. then an car. i dont know"));
             Assert.Equal("Done!", InBuilt.Punctuate("done!"));
+            Assert.Equal("A car stopped. An apple fell.", InBuilt.Punctuate("an car stopped. a apple fell"));
             Assert.Equal("an", InBuilt.GetAnOrA("orange"));
             Assert.Equal("a", InBuilt.GetAnOrA("pear"));
             Assert.Equal(new[] { "1", "2" }, InBuilt.BetweenMany("<b>1</b> x <b>2</b>", "b"));
             Assert.Equal(new[] { "x", "y" }, InBuilt.BetweenMany("[x] and [y]", "[", "]"));
+            Assert.Equal(new[] { "a", "b", "c" }, InBuilt.BetweenMany("'a' and 'b' and 'c'", "'", "'"));
             Assert.Empty(InBuilt.BetweenMany("nothing here", "b"));
             Assert.Equal("O''Brien", InBuilt.SanitiseStringForSQL("O'Brien"));
             Assert.Equal("1 ", InBuilt.SanitiseStringForSQL("1 ; drop table x", true));
@@ -65,11 +67,18 @@ namespace Tests
             Assert.NotEqual(data, once);
             Assert.Equal(data, InBuilt.EncryptData(once, key));
             var streamed = new MemoryStream();
-            InBuilt.EncryptData(new MemoryStream(data), streamed, key);
+            InBuilt.EncryptData(new Trickle(data), streamed, key);
             Assert.Equal(once, streamed.ToArray());
             var back = new MemoryStream();
             InBuilt.EncryptData(new MemoryStream(streamed.ToArray()), back, key);
             Assert.Equal(data, back.ToArray());
+        }
+
+        /// <summary>A stream that hands out a few bytes a read, as a pipe or a socket does.</summary>
+        class Trickle : MemoryStream
+        {
+            public Trickle(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 7)); }
         }
 
         [Fact]
@@ -83,6 +92,7 @@ namespace Tests
             Assert.Equal(2, bare.Rows.Count);
             Assert.Equal("1", bare.Rows[0][0]);
             Assert.Equal(DBNull.Value, bare.Rows[1][1]);
+            Assert.Equal(1, InBuilt.String2DataTable("a,b\n1,2\n", ",", true).Rows.Count);
 
             Assert.Equal("a|b|Column1\r\n1|2|\r\n3|4|5", InBuilt.DataTable2String(withHeader, "|", true));
             Assert.Equal("\"1\",\"2\"\r\n\"3\",\"\"", InBuilt.DataTable2String(bare, ",", false, true));
@@ -110,6 +120,7 @@ namespace Tests
             var output = file.GetOutputStream(true);
             output.Write(new byte[] { (byte)'d' }, 0, 1);
             file.CloseOutputStream();
+            Assert.Equal(4, file.Size);
             Assert.Equal("abcd", Encoding.ASCII.GetString(file.ToBytes()));
             file.GetOutputStream().Write(new byte[] { (byte)'z' }, 0, 1);
             file.CloseOutputStream();
@@ -153,8 +164,8 @@ namespace Tests
             Assert.Throws<DirectoryNotFoundException>(() => InBuilt.GetFiles(root + "/missing", false));
             Assert.Empty(InBuilt.GetFiles(root + "/missing", true, true));
 
-            Assert.Equal(new[] { "sub" }, InBuilt.GetFolders(root).Select(f => f.Replace('\\', '/').TrimStart('/')));
-            Assert.Equal(new[] { "sub", "sub/deep" }, InBuilt.GetFolders(root, true, true).Select(f => f.Replace('\\', '/').TrimStart('/')).OrderBy(f => f));
+            Assert.Equal(new[] { "sub" }, InBuilt.GetFolders(root));
+            Assert.Equal(new[] { "sub", Path.Combine("sub", "deep") }, InBuilt.GetFolders(root, true, true).OrderBy(f => f));
             Assert.Equal(new[] { root + "/sub" }, InBuilt.GetFolders(root, false, false));
 
             string copy = NewFolder();
@@ -182,6 +193,7 @@ namespace Tests
             InBuilt.DelTree(root, true);
             Assert.False(Directory.Exists(root));
             Assert.Throws<DirectoryNotFoundException>(() => InBuilt.DelTree(root));
+            InBuilt.DelTree(root, true);
         }
 
         [Fact]
@@ -193,9 +205,10 @@ namespace Tests
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, to.ToArray());
             Assert.Equal("text", InBuilt.StreamToString(new MemoryStream(Encoding.UTF8.GetBytes("text"))));
 
-            var ini = InBuilt.ReadINI(new InMemoryFile(Encoding.UTF8.GetBytes("top=1\r\n; comment\r\n[Main]\r\nkey=value ; note\r\nkey=second\r\n\r\n[other]\r\nx=\r\n")));
+            var ini = InBuilt.ReadINI(new InMemoryFile(Encoding.UTF8.GetBytes("top=1\r\n; comment\r\n[Main]\r\nkey=value ; note\r\nkey=second\r\nspaced = yes\r\n\r\n[other]\r\nx=\r\n")));
             Assert.Equal("1", ini[""]["top"]);
             Assert.Equal("value", ini["MAIN"]["key"]);
+            Assert.Equal("yes", ini["MAIN"]["spaced"]);
             Assert.Equal("", ini["OTHER"]["x"]);
             File.WriteAllText("broken.ini", "[ok]\r\nno equals here\r\n");
             var ex = Assert.Throws<FormatException>(() => InBuilt.ReadINI(new InMemoryFile("broken.ini")));
@@ -238,6 +251,7 @@ namespace Tests
             var reread = new LiveXml(new MemoryStream(Encoding.UTF8.GetBytes(saved)));
             Assert.Equal("v", reread.GetChild("added").Value);
             Assert.Equal("2", reread.GetChild("added").GetAttribute("k"));
+            Assert.Equal("5 < 6 & 7", new LiveXml(new MemoryStream(Encoding.UTF8.GetBytes("<note><![CDATA[5 < 6 & 7]]></note>"))).Value);
         }
 
         [Fact]

@@ -724,7 +724,7 @@ namespace Automation
                 {
                     if (xmlrdr.NodeType == System.Xml.XmlNodeType.Element)
                         SubItems.Add(new LiveXml(xmlrdr));
-                    else if (xmlrdr.NodeType == System.Xml.XmlNodeType.Text)
+                    else if (xmlrdr.NodeType == System.Xml.XmlNodeType.Text || xmlrdr.NodeType == System.Xml.XmlNodeType.CDATA)
                         Value = xmlrdr.Value;
                     else if (xmlrdr.NodeType == System.Xml.XmlNodeType.EndElement)
                         break;

@@ -353,8 +353,8 @@ namespace Automation
                             ret.Add("", cSection);
                         }
 
-                        string param = line.Substring(0, eqPos);
-                        line = line.Substring(eqPos + 1);
+                        string param = line.Substring(0, eqPos).Trim();
+                        line = line.Substring(eqPos + 1).Trim();
                         if (!cSection.ContainsKey(param))
                             cSection.Add(param, line);
                     }
@@ -424,7 +424,8 @@ namespace Automation
                             if (lt_word.ToLower() != aoa)
                             {
                                 // a/an replacement
-                                int lt_word_replace_at = ltext.LastIndexOf(lt_word, ltext.LastIndexOf(word, i) - 1);
+                                int lt_word_replace_at = ltext.LastIndexOf(lt_word, ltext.LastIndexOf(word, i) - 1, StringComparison.OrdinalIgnoreCase);
+                                if (char.IsUpper(ltext[lt_word_replace_at])) aoa = char.ToUpper(aoa[0]) + aoa.Substring(1);
                                 ltext = ltext.Substring(0, lt_word_replace_at) +
                                     aoa +
                                     ltext.Substring(lt_word_replace_at + lt_word.Length);
@@ -523,10 +524,10 @@ namespace Automation
             while (startOfColumns > -1 && endOfColumns > -1 && endOfColumns > startOfColumns)
             {
                 res.Add(txt.Substring(startOfColumns + prefix.Length, endOfColumns - startOfColumns - prefix.Length));
-                startOfColumns = txt.IndexOf(prefix, endOfColumns);
+                startOfColumns = txt.IndexOf(prefix, endOfColumns + postfix.Length);
                 if (startOfColumns > -1)
                 {
-                    endOfColumns = txt.IndexOf(postfix, startOfColumns);
+                    endOfColumns = txt.IndexOf(postfix, startOfColumns + prefix.Length);
                 }
             }
             return res.ToArray();
@@ -719,6 +720,7 @@ namespace Automation
         public static DataTable String2DataTable(string csv, string seperator, bool includes_header)
         {
             string[] lines = csv.Replace("\r\n", "\r").Replace("\n", "\r").Split('\r');
+            if (lines.Length > 1 && lines[lines.Length - 1].Length == 0) Array.Resize(ref lines, lines.Length - 1); // the text's closing line break
             DataTable res = new DataTable();
             bool firstline = true;
             foreach (string line in lines)
@@ -813,7 +815,7 @@ namespace Automation
                 if (shortname)
                 {
                     string name = dr.Substring(root.Length);
-                    if (name.StartsWith("\\")) name = name.Substring(1);
+                    name = name.TrimStart('\\', '/');
                     lst.Add(name);
                 }
                 else lst.Add(dr);
@@ -882,7 +884,7 @@ namespace Automation
                 }
                 else
                 {
-                    for (int i = 0; i < buffer.Length; i++)
+                    for (int i = 0; i < r; i++)
                     {
                         buffer[i] ^= Key[Position++];
                         if (Position == Key.Length) Position = 0;
@@ -948,17 +950,20 @@ namespace Automation
                 return;
             }
 
-            // files first (then folders)
-            folder = new InMemoryFile(folder).Filename;
-            DirectoryInfo di = new DirectoryInfo(folder);
+            try
+            {
+                // files first (then folders)
+                folder = new InMemoryFile(folder).Filename;
+                DirectoryInfo di = new DirectoryInfo(folder);
 
-            foreach (FileInfo fi in di.GetFiles())
-                try { fi.Delete(); } catch { }
+                foreach (FileInfo fi in di.GetFiles())
+                    try { fi.Delete(); } catch { }
 
-            foreach (DirectoryInfo dir_i in di.GetDirectories())
-                try { DelTree(dir_i.FullName, true); } catch { }
+                foreach (DirectoryInfo dir_i in di.GetDirectories())
+                    try { DelTree(dir_i.FullName, true); } catch { }
 
-            try { di.Delete(); }
+                di.Delete();
+            }
             catch { }
         }
         /// <summary>

@@ -180,6 +180,7 @@ namespace Automation {
             TempStream.Close();
             TempStream.Dispose();
             TempStream = null;
+            info = null;
         }
 
         // Raw Filename
@@ -188,8 +189,8 @@ namespace Automation {
         // Lazy Evaluated File Info        
         private FileInfo getInfo() {
             if (Filename == null) throw new NotSupportedException("File Information not available for files held entirely in memory, this can only be used when the InMemoryFile object is instantiated from a filename");
-            // The cached info reflects the file as it was at first access. It is refreshed only
-            // when Filename is set.
+            // The cached info reflects the file as it was at first access. It is refreshed when
+            // Filename is set or the output stream is closed.
             if (info == null) info = new FileInfo(Filename);
             return (FileInfo)info;
         }
