@@ -124,16 +124,19 @@ namespace Tests
 
         const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
 
-        static string MakeWorkbook()
+        const string Rows = "<row r=\"1\" spans=\"1:2\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\"><v>42</v></c></row>" +
+            "<row r=\"2\" spans=\"1:2\"><c r=\"A2\" t=\"s\"><v>1</v></c><c r=\"B2\"><f>B1*2</f><v>84</v></c></row>";
+
+        /// <summary>A two-sheet workbook; strings null leaves out the shared text table.</summary>
+        static string MakeWorkbook(string strings = "<si><t>Name</t></si><si><t>Bob</t></si>", string rows = Rows)
         {
             string name = "book" + Guid.NewGuid().ToString("N") + ".xlsx";
             using (var zip = new Ionic.Zip.ZipFile())
             {
                 zip.AddEntry("xl/workbook.xml", "<workbook xmlns=\"" + Main + "\"><sheets><sheet name=\"Data\" sheetId=\"1\"/><sheet name=\"Other\" sheetId=\"2\"/></sheets></workbook>");
-                zip.AddEntry("xl/sharedStrings.xml", "<sst xmlns=\"" + Main + "\" count=\"2\" uniqueCount=\"2\"><si><t>Name</t></si><si><t>Bob</t></si></sst>");
-                zip.AddEntry("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"" + Main + "\"><dimension ref=\"A1:B2\"/><sheetData>" +
-                    "<row r=\"1\" spans=\"1:2\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\"><v>42</v></c></row>" +
-                    "<row r=\"2\" spans=\"1:2\"><c r=\"A2\" t=\"s\"><v>1</v></c><c r=\"B2\"><f>B1*2</f><v>84</v></c></row></sheetData></worksheet>");
+                if (strings != null)
+                    zip.AddEntry("xl/sharedStrings.xml", "<sst xmlns=\"" + Main + "\">" + strings + "</sst>");
+                zip.AddEntry("xl/worksheets/sheet1.xml", "<worksheet xmlns=\"" + Main + "\"><dimension ref=\"A1:B2\"/><sheetData>" + rows + "</sheetData></worksheet>");
                 zip.AddEntry("xl/worksheets/sheet2.xml", "<worksheet xmlns=\"" + Main + "\"><dimension ref=\"A1\"/><sheetData><row r=\"1\"><c r=\"A1\"><v>7</v></c></row></sheetData></worksheet>");
                 zip.Save(name);
             }
@@ -174,6 +177,8 @@ namespace Tests
             sheet.SetCell(1, 2, "43", "A1&\"x\"");
             sheet.SetCell("B2", "86", "");
             sheet.SetCell("C4", "new", null);
+            sheet.SetCell("B4", "5", "B1+1");
+            sheet.SetCell("A3", "3", null);
             Assert.Equal(ChangeIndicator.Modified, sheet.ChangeStatus);
             string saved = "saved" + Guid.NewGuid().ToString("N") + ".xlsx";
             book.Save(new InMemoryFile(saved));
@@ -185,12 +190,31 @@ namespace Tests
             Assert.Equal("A1&\"x\"", reopened.GetCell("B1").Formula);
             Assert.Null(reopened.GetCell("B2").Formula);
             Assert.Equal("new", reopened.GetCellValue(4, 3));
+            Assert.Equal("B1+1", reopened.GetCell("B4").Formula);
             Assert.Equal("A1:C4", reopened.Range);
-            Assert.Contains("<row r=\"4\" spans=\"3:3\">", Entry(saved, "xl/worksheets/sheet1.xml"));
+            string sheetXml = Entry(saved, "xl/worksheets/sheet1.xml");
+            Assert.Contains("<c r=\"B1\"><f>A1&amp;\"x\"</f><v>43</v></c></row><row r=\"2\"", sheetXml);
+            Assert.Contains("</row><row r=\"3\" spans=\"1:1\"><c r=\"A3\"><v>3</v></c></row><row r=\"4\" spans=\"2:3\"><c r=\"B4\"><f>B1+1</f><v>5</v></c><c r=\"C4\" t=\"s\">", sheetXml);
+            Assert.DoesNotContain("t=\"\"", sheetXml);
             Assert.Equal(Entry(file, "xl/worksheets/sheet2.xml"), Entry(saved, "xl/worksheets/sheet2.xml"));
 
             File.WriteAllText("not.xlsx", "plain text");
             Assert.Throws<InvalidDataException>(() => new MSExcelWorkbook(new InMemoryFile("not.xlsx")));
+        }
+
+        [Fact]
+        public void ExcelReadsWorkbooksAsSpreadsheetProgramsSaveThem()
+        {
+            var sheet = new MSExcelWorkbook(new InMemoryFile(MakeWorkbook("<si><r><t>Hel</t></r><r><t>lo</t></r></si><si><t>Bob</t></si>",
+                "<row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c><c r=\"C1\" s=\"1\"/></row>"))).GetSheet(0);
+            Assert.Equal("Hello", sheet.GetCellValue("A1"));
+            Assert.Equal("Bob", sheet.GetCellValue("B1"));
+            Assert.Equal("", sheet.GetCellValue("C1"));
+            sheet.SetCell("C1", "6", null);
+            Assert.Equal("6", sheet.GetCellValue("C1"));
+
+            var numbers = new MSExcelWorkbook(new InMemoryFile(MakeWorkbook(null))).GetSheet(0);
+            Assert.Equal("42", numbers.GetCellValue("B1"));
         }
 
         [Fact]

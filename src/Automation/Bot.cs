@@ -689,7 +689,7 @@ namespace Automation
                 else
                     Attributes[field] = value;
             }
-            else
+            else if (value != null)
                 Attributes.Add(field, value);
         }
         public void DeleteAttribute(string field)

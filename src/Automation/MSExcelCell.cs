@@ -20,7 +20,9 @@ namespace Automation
         {
             get
             {
-                string result = XmlSource.GetChild("v").Value;
+                // A styled empty cell has no "v" child and reads as empty text.
+                LiveXml v = XmlSource.GetChild("v");
+                string result = v == null ? "" : v.Value;
                 string t = XmlSource.GetAttribute("t");
                 // A "t" of "s" means the stored value is an index into the workbook's shared text
                 // table, so "3" becomes the fourth string.
@@ -34,6 +36,7 @@ namespace Automation
             {
                 if (value == null) value = string.Empty;
                 string SetValue = value.ToString();
+                if (XmlSource.GetChild("v") == null) XmlSource.CreateChild("v");
                 try
                 {
                     // Anything double.Parse accepts is stored inline as a number with no type
@@ -81,8 +84,9 @@ namespace Automation
                         Sheet.ChangeStatus = ChangeIndicator.Modified;
                     return;
                 }
+                // The format wants "f" before "v".
                 if (X == null && value != null)
-                    X = XmlSource.CreateChild("f");
+                    XmlSource.SubItems.Insert(0, X = new LiveXml("f"));
                 X.Value = value;
                 if (Sheet.ChangeStatus == ChangeIndicator.Unchanged)
                     Sheet.ChangeStatus = ChangeIndicator.Modified;

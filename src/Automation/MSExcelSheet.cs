@@ -130,29 +130,35 @@ namespace Automation
             }
             MSExcelRow currentRow = null;
             double[] point = MSExcelWorkbook.CellReferenceToPoint(Reference);
-            // Rows are keyed by number; a missing row is appended at the end of sheetData, so row
-            // order in the XML follows creation order.
+            // Rows are keyed by number; a missing row goes before the first row after it in
+            // sheetData, so rows stay in ascending order, as cells do within a row.
             if (Rows.ContainsKey(point[1]))
                 currentRow = Rows[point[1]];
             else
             {
-                LiveXml rowXmlSrc = XmlSource.FindChild("sheetData").CreateChild("row");
+                LiveXml rowXmlSrc = CreateChildBefore(XmlSource.FindChild("sheetData"), "row", R => double.Parse(R.Attributes["r"]) > point[1]);
                 rowXmlSrc.SetAttribute("r", point[1].ToString());
                 currentRow = new MSExcelRow(this, new List<MSExcelCell>(), rowXmlSrc);
                 Rows.Add(point[1], currentRow);
             }
-            MSExcelCell newCell = new MSExcelCell(currentRow.Source.CreateChild("c"), this);
+            MSExcelCell newCell = new MSExcelCell(CreateChildBefore(currentRow.Source, "c", C => C.Tag == "c" && MSExcelWorkbook.CellReferenceToPoint(C.Attributes["r"])[0] > point[0]), this);
             newCell.XmlSource.SetAttribute("r", Reference);
-            // The "v" child must exist before the Value setter runs, since the setter writes into
-            // it without creating it.
-            newCell.XmlSource.CreateChild("v").Value = "";
-            // Only the value is written for a new cell; the Formula argument is not applied on
-            // this path.
             newCell.Value = Value;
+            newCell.Formula = Formula;
             Cells.Add(Reference, newCell);
             currentRow.Cells.Add(newCell);
             // Keeps the row's spans attribute covering the new column.
             currentRow.UpdateSpan();
+        }
+        /// <summary>
+        /// Adds a new child before the first one that comes after it, or at the end.
+        /// </summary>
+        private static LiveXml CreateChildBefore(LiveXml parent, string tag, Predicate<LiveXml> comesAfter)
+        {
+            int at = parent.SubItems.FindIndex(comesAfter);
+            LiveXml child = new LiveXml(tag);
+            parent.SubItems.Insert(at == -1 ? parent.SubItems.Count : at, child);
+            return child;
         }
         /// <summary>
         /// Recomputes the dimension from every cached cell; with no cells all bounds stay -1 and no

@@ -66,15 +66,19 @@ namespace Automation
         }
         private void LoadWorkbook()
         {
-            //sharedStrings
-            Stream X = GetEntry(file_sharedStrings).OpenReader();
+            //sharedStrings; a workbook of numbers only has none, and reads as an empty table
+            ZipEntry Strings = GetEntry(file_sharedStrings);
+            Stream X = Strings != null ? Strings.OpenReader() : new MemoryStream(System.Text.Encoding.UTF8.GetBytes("<sst/>"));
             XmlTextReader reader = new XmlTextReader(X);
             // With no resolver, external DTDs and entities in the package XML are not fetched.
             reader.XmlResolver = null;
+            // Each "si" is one string, the "t" texts of its runs joined.
             while (reader.Read())
                 if (reader.NodeType == XmlNodeType.Element)
-                    if (reader.Name == "t")
-                        SharedStrings.Add(reader.ReadString());
+                    if (reader.Name == "si")
+                        SharedStrings.Add("");
+                    else if (reader.Name == "t")
+                        SharedStrings[SharedStrings.Count - 1] += reader.ReadString();
             reader.Close();
             X.Close();
             X.Dispose();
