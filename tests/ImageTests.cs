@@ -38,6 +38,11 @@ namespace Tests
             Assert.Equal(new[] { new Rectangle(20, 2, 4, 3) }, InBuilt.FindImageWithinImage(main, piece, true));
             Assert.Empty(InBuilt.FindImageWithinImage(Pattern(30, 20, 3), piece, false));
             Assert.Equal(new[] { Rectangle.Empty }, InBuilt.FindImageWithinImage(piece, main, false));
+
+            var row = Pattern(4, 1, 6);
+            var wrapped = Pattern(10, 3, 7);
+            for (int x = 0; x < 4; x++) wrapped.SetPixel((x + 8) % 10, x / 2, row.GetPixel(x, 0));
+            Assert.Equal(new[] { new Rectangle(6, 2, 4, 1) }, InBuilt.FindImageWithinImage(Place(wrapped, row, new Point(6, 2)), row, false));
         }
 
         [Fact]

@@ -922,7 +922,7 @@ namespace Automation
                     if (accity == null)
                         return new MSAA(parent, (int)child);
                     else
-                        return new MSAA(child);
+                        return new MSAA(accity);
                 }
                 catch { return null; }
             }
