@@ -34,6 +34,7 @@ namespace Tests
             Assert.True(carol.Locked);
             Assert.False(carol.Disabled);
             Assert.Equal("Carol White", carol.ToString());
+            Assert.Equal("Dave Brown", ADBrowser.GetUser("dave").cn);
             Assert.Null(ADBrowser.GetUser("od*d(1)\\x").EmailAddress);
         }
 
@@ -48,8 +49,8 @@ namespace Tests
         [Fact]
         public void FindObjectsWithFilterCountAndLocation()
         {
-            Assert.Equal(4, ADBrowser.FindObjects("(objectClass=inetOrgPerson)").Count);
-            Assert.Equal(2, ADBrowser.FindObjects("(objectClass=inetOrgPerson)", 1).Count);
+            Assert.Equal(new[] { "alice", "bob", "carol", "dave", "od*d(1)\\x" }, ADBrowser.FindObjects("(objectClass=inetOrgPerson)").Select(o => o.Username).OrderBy(n => n));
+            Assert.Single(ADBrowser.FindObjects("(objectClass=inetOrgPerson)", 1));
             Assert.Equal(new[] { "Staff" }, ADBrowser.FindObjects("(sAMAccountName=*)", "LDAP://127.0.0.1/OU=Groups,DC=example,DC=com").Select(o => o.cn));
         }
     }

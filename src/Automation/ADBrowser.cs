@@ -56,9 +56,10 @@ namespace Automation {
         /// <param name="address"></param>
         /// <returns></returns>
         public static ActiveDirectoryObject GetObject(string address) {
-            // The address must contain ",OU="; otherwise IndexOf returns -1 and Substring throws.
-            // The part before it becomes the filter and the rest becomes the search root.
+            // The address is cut at ",OU=", or where it has none at its first comma. The part
+            // before it becomes the filter and the rest becomes the search root.
             int ou = address.IndexOf(",OU=");
+            if (ou == -1) ou = address.IndexOf(',');
             string c = address.Substring(0, ou);
             string s = "LDAP://" + address.Substring(ou + 1);
             // Each call builds a full ActiveDirectoryObject, which in turn resolves its own
@@ -108,14 +109,13 @@ namespace Automation {
                 // query Active Directory using FindAll - searching the ENTIRE Active Directory forest
                 SearchResultCollection sResults = dSearcher.FindAll();
 
-                // The counter is compared after incrementing, so one more result is kept than
-                // requested: records = 1 keeps two objects, and records = 0 keeps one.
+                // The counter is compared before each result is kept, so at most records are kept.
                 int recordCount = 0;
                 foreach (SearchResult sr in sResults) {
-                    ret.Add(new ActiveDirectoryObject(sr.Properties));
                     if (records != -1) {
                         if (recordCount++ == records) break;
                     }
+                    ret.Add(new ActiveDirectoryObject(sr.Properties));
                 }
 
                 // Dispose of DirectorySearcher object

@@ -306,11 +306,12 @@ namespace Automation
 			bool go_on=(PacketReceived==null?false:true);
 			while(go_on)
 			{
-				if(szData==0 && reading.Count > 5)
+				if(szData==0 && reading.Count >= 5)
 				{
 					szData=BitConverter.ToUInt32(reading.GetRange(0,5).ToArray(),1);
 				}
-				if(szData>0 && reading.Count >= szData+5)
+				//an empty packet keeps szData at 0, and is complete with its header alone
+				if(reading.Count >= 5 && reading.Count >= szData+5)
 				{
 					Packet pkt=new Packet();
 					pkt.Source=this;
