@@ -16,15 +16,20 @@ namespace Tests
                 Assert.Equal("hello " + i, InBuilt.DOS_Execute("echo hello " + i).Trim());
             var s = Packer.Run("#main=\r\nvar listed = InBuilt.DOS_Execute(\"echo from script\")\r\n");
             Assert.Equal("from script", ((string)s.GetVariable("listed")).Trim());
+
+            string folder = "sp " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "/my file.txt", "spaced");
+            Assert.Equal("SPACED", InBuilt.DOS_Execute("cat \"" + folder + "/my file.txt\" | tr a-z A-Z").Trim());
         }
 
         [Fact]
         public void DosExecuteHonoursATimeout()
         {
             var watch = Stopwatch.StartNew();
-            string output = InBuilt.DOS_Execute("echo early; exec >&- 2>&-; sleep 5", 1);
+            string output = InBuilt.DOS_Execute("echo early; sleep 4; echo late", 1);
             Assert.Equal("early", output.Trim());
-            Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 4);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 3);
         }
 
         [Fact]

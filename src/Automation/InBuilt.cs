@@ -260,20 +260,38 @@ namespace Automation
 
             Process p = Process.Start(pi);
 
-            string output = "";
+            // Each stream is read on a thread of its own, so that a timeout can end the wait with
+            // the output written so far; without one the wait lasts until the command has ended.
+            StringBuilder stdout = new StringBuilder(), stderr = new StringBuilder();
+            System.Threading.Thread outReader = ReadInto(p.StandardOutput, stdout), errReader = ReadInto(p.StandardError, stderr);
             DateTime TimeoutEstimate = DateTime.Now;
             if (TimeoutSeconds > 0) TimeoutEstimate = TimeoutEstimate.AddSeconds(TimeoutSeconds);
             do
             {
-                string current = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-                output += current.Replace("\r\r", "\r\n");
                 Application.DoEvents();
                 if (TimeoutSeconds > 0 && TimeoutEstimate < DateTime.Now)
                 {
                     break;
                 }
-            } while (!p.HasExited);
-            return output;
+                System.Threading.Thread.Sleep(10);
+            } while (outReader.IsAlive || errReader.IsAlive || !p.HasExited);
+            lock (stdout) lock (stderr) return (stdout.ToString() + stderr.ToString()).Replace("\r\r", "\r\n");
+        }
+        /// <summary>
+        /// Reads the stream to its end on a background thread, adding the text to the builder as it comes.
+        /// </summary>
+        private static System.Threading.Thread ReadInto(StreamReader reader, StringBuilder into)
+        {
+            System.Threading.Thread t = new System.Threading.Thread(() =>
+            {
+                char[] buffer = new char[4096];
+                int read;
+                while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
+                    lock (into) into.Append(buffer, 0, read);
+            });
+            t.IsBackground = true;
+            t.Start();
+            return t;
         }
         public static void Rename(string original_filename, string new_filename)
         {
