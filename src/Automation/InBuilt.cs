@@ -96,8 +96,8 @@ namespace Automation
                 // find all first occurance locations of the first pixel of the search image within the main image.
                 // within these loations, check each consequent pixel of the searchimage until a failure occurs
 
-                // a start point from which the search image would pass the right or bottom edge is no match
                 Point main_match_start_point = main.Location;
+                // a start point from which the search image would pass the right or bottom edge is no match
                 bool match = main_match_start_point.X <= main_image.Width - search_image.Width && main_match_start_point.Y <= main_image.Height - search_image.Height;
                 Point main_match_checkpoint = main_match_start_point;
 

@@ -311,7 +311,7 @@ namespace Automation
 					szData=BitConverter.ToUInt32(reading.GetRange(0,5).ToArray(),1);
 				}
 				//an empty packet keeps szData at 0, and is complete with its header alone
-				if(reading.Count >= 5 && reading.Count >= szData+5)
+				if(reading.Count >= szData+5)
 				{
 					Packet pkt=new Packet();
 					pkt.Source=this;
