@@ -79,6 +79,11 @@ l.Add(""one"")
 l.Add(""two"")
 l[1] = ""deux""
 var l1 = l[1]
+var xy = ""x-y"".Replace(""-"", nothing)
+var n = new List<string>()
+n.Add(""a"")
+n.Add(nothing)
+var ni = n.IndexOf(nothing)
 var d = new Dictionary<string, int>()
 d.Add(""k"", 3)
 d[""k""] = 4
@@ -106,6 +111,8 @@ var count = l.Count");
             Assert.Equal("abcd", s.GetVariable("sb").ToString());
             Assert.Equal("", s.GetVariable("empty").ToString());
             Assert.Equal("deux", s.GetVariable("l1"));
+            Assert.Equal("xy", s.GetVariable("xy"));
+            Assert.Equal(1, s.GetVariable("ni"));
             Assert.Equal(7, s.GetVariable("dk"));
             Assert.Equal("une", s.GetVariable("a0"));
             var form = (Form)s.GetVariable("f");
@@ -380,15 +387,15 @@ var after = 1");
         public void ScriptEventManagerLoadSaveAndRaise()
         {
             var manager = new ScriptEventManager(new Interpretor());
-            manager.Load("#greet=string who,int times\r\n  var msg = who & times\r\n\r\n// note\r\n#empty=\r\n", true);
+            manager.Load("#greet=string who,int times\r\n  var msg = who & times & times.GetType().Name\r\n\r\n// note\r\n#empty=\r\n", true);
             Assert.Equal(new[] { typeof(string), typeof(int) }, manager.GetEvent("greet").ParamTypes);
             Assert.Single(manager.GetEvent("greet").Script);
             Assert.Equal(new[] { "greet" }, Array.ConvertAll(manager.GetScriptedEvents(), e => e.Name));
             Assert.Equal(new[] { "empty" }, Array.ConvertAll(manager.GetUnscriptedEvents(), e => e.Name));
             Assert.True(manager.IsEventScripted("greet"));
             Assert.False(manager.IsEventScripted("missing"));
-            manager.RaiseEvent("greet", "x", 3);
-            Assert.Equal("x3", manager.Interpretor.GetVariable("msg"));
+            manager.RaiseEvent("greet", "x", "3");
+            Assert.Equal("x3Int32", manager.Interpretor.GetVariable("msg"));
 
             var ms = new MemoryStream();
             manager.Save(new StreamWriter(ms));
@@ -397,7 +404,7 @@ var after = 1");
             Assert.Equal(2, reloaded.GetEvents().Length);
             Assert.Equal(manager.GetEvent("greet").ParamTypes, reloaded.GetEvent("greet").ParamTypes);
             Assert.Equal(new[] { "who", "times" }, reloaded.GetEvent("greet").ParamNames);
-            Assert.Equal("var msg = who & times", reloaded.GetEvent("greet").Script[0]);
+            Assert.Equal("var msg = who & times & times.GetType().Name", reloaded.GetEvent("greet").Script[0]);
         }
 
         [Fact]

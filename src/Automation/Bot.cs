@@ -678,7 +678,7 @@ namespace Automation
                 return null;
         }
         /// <summary>
-        /// A null value removes an existing key, but a new key is added with null.
+        /// A null value removes an existing key and adds no new one.
         /// </summary>
         public void SetAttribute(string field, string value)
         {

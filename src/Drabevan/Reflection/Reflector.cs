@@ -794,9 +794,13 @@ namespace Drabevan.Reflection {
 				Type[] types = new Type[parameters == null ? 0 : parameters.Length];
 				for(int i = 0; i < types.Length; i++){
 					if(parameters[i] == null){
-						// A null argument gives a null type entry, which GetMethod does not
-						// accept.
-						types[i] = null;
+						// A null argument has no type to match a signature by, so the runtime's
+						// binder chooses the overload, as in ExecuteStatic.
+						try{
+							return obj.GetType().InvokeMember(method, BindingFlags.InvokeMethod, null, obj, parameters);
+						}catch(TargetInvocationException tex){
+							throw tex.InnerException;
+						}
 					}else{
 						types[i] = parameters[i].GetType();
 					}

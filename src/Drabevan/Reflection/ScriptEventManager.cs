@@ -304,9 +304,6 @@ namespace Drabevan.Reflection
                     // The header needs an "="; "#Name" with no "=" makes sss[1] throw.
                     string[] sss = line.Split(new char[] { '=' });
                     string[] pss = sss[1].Split(new char[] { ',' });
-                    // StronglyTyped set above is lost here, so loaded events use untyped argument
-                    // binding.
-                    cur_event = new ScriptEvent();
                     cur_event.Name = sss[0].Substring(1);
                     foreach (string p in pss)
                     {
