@@ -128,6 +128,7 @@ namespace Tests
         }
 
         const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
 
         const string Rows = "<row r=\"1\" spans=\"1:2\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\"><v>42</v></c></row>" +
             "<row r=\"2\" spans=\"1:2\"><c r=\"A2\" t=\"s\"><v>1</v></c><c r=\"B2\"><f>B1*2</f><v>84</v></c></row>";
@@ -138,6 +139,9 @@ namespace Tests
             string name = "book" + Guid.NewGuid().ToString("N") + ".xlsx";
             using (var zip = new Ionic.Zip.ZipFile())
             {
+                zip.AddEntry("[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"xml\" ContentType=\"application/xml\"/></Types>");
+                zip.AddEntry("xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"" + Rel +
+                    "worksheet\" Target=\"worksheets/sheet1.xml\"/><Relationship Id=\"rId3\" Type=\"" + Rel + "worksheet\" Target=\"worksheets/sheet2.xml\"/></Relationships>");
                 zip.AddEntry("xl/workbook.xml", "<workbook xmlns=\"" + Main + "\"><sheets><sheet name=\"Data\" sheetId=\"1\"/><sheet name=\"Other\" sheetId=\"2\"/></sheets></workbook>");
                 if (strings != null)
                     zip.AddEntry("xl/sharedStrings.xml", "<sst xmlns=\"" + Main + "\">" + strings + "</sst>");
@@ -202,6 +206,7 @@ namespace Tests
             Assert.Contains("</row><row r=\"3\" spans=\"1:1\"><c r=\"A3\"><v>3</v></c></row><row r=\"4\" spans=\"2:3\"><c r=\"B4\"><f>B1+1</f><v>5</v></c><c r=\"C4\" t=\"s\">", sheetXml);
             Assert.DoesNotContain("t=\"\"", sheetXml);
             Assert.Equal(Entry(file, "xl/worksheets/sheet2.xml"), Entry(saved, "xl/worksheets/sheet2.xml"));
+            Assert.Equal(Entry(file, "xl/_rels/workbook.xml.rels"), Entry(saved, "xl/_rels/workbook.xml.rels"));
 
             File.WriteAllText("not.xlsx", "plain text");
             Assert.Throws<InvalidDataException>(() => new MSExcelWorkbook(new InMemoryFile("not.xlsx")));
@@ -218,8 +223,15 @@ namespace Tests
             sheet.SetCell("C1", "6", null);
             Assert.Equal("6", sheet.GetCellValue("C1"));
 
-            var numbers = new MSExcelWorkbook(new InMemoryFile(MakeWorkbook(null))).GetSheet(0);
+            var numbersBook = new MSExcelWorkbook(new InMemoryFile(MakeWorkbook(null)));
+            var numbers = numbersBook.GetSheet(0);
             Assert.Equal("42", numbers.GetCellValue("B1"));
+            numbers.SetCell("B1", "some text", "");
+            string saved = "numbers" + Guid.NewGuid().ToString("N") + ".xlsx";
+            numbersBook.Save(new InMemoryFile(saved));
+            Assert.Contains("<Relationship Id=\"rId2\" Type=\"" + Rel + "sharedStrings\" Target=\"sharedStrings.xml\" />", Entry(saved, "xl/_rels/workbook.xml.rels"));
+            Assert.Contains("<Override PartName=\"/xl/sharedStrings.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sharedStrings+xml\" />", Entry(saved, "[Content_Types].xml"));
+            Assert.Equal("some text", new MSExcelWorkbook(new InMemoryFile(saved)).GetSheet(0).GetCellValue("B1"));
         }
 
         [Fact]

@@ -19,6 +19,8 @@ namespace Automation
         /// </summary>
         private const string file_sheets = "xl/worksheets/sheet0.xml";
         private const string file_workbook = "xl/workbook.xml";
+        private const string file_workbookRels = "xl/_rels/workbook.xml.rels";
+        private const string file_contentTypes = "[Content_Types].xml";
         private const int maxSheets = 999;
         public int TotalSheets { get { return Sheets.Count; } }
         private List<string> SharedStrings = new List<string>();
@@ -28,6 +30,7 @@ namespace Automation
         private ZipFile zip;
         private LiveXml WorkbookXml;
         private InMemoryFile loadedFile;
+        private bool hasSharedStrings;
         public MSExcelWorkbook(InMemoryFile file)
         {
             try
@@ -68,6 +71,7 @@ namespace Automation
         {
             //sharedStrings; a workbook of numbers only has none, and reads as an empty table
             ZipEntry Strings = GetEntry(file_sharedStrings);
+            hasSharedStrings = Strings != null;
             Stream X = Strings != null ? Strings.OpenReader() : new MemoryStream(System.Text.Encoding.UTF8.GetBytes("<sst/>"));
             XmlTextReader reader = new XmlTextReader(X);
             // With no resolver, external DTDs and entities in the package XML are not fetched.
@@ -142,6 +146,31 @@ namespace Automation
             TextStream.Position = 0;
             zip.UpdateEntry(file_sharedStrings, TextStream);
             toDispose.Add(TextStream);
+            // A text table new to the package is named in the workbook's relationships and in the
+            // content types, so that other programs find it.
+            if (!hasSharedStrings)
+            {
+                LiveXml Rels = new LiveXml(GetEntry(file_workbookRels).OpenReader());
+                int id = 1;
+                while (Rels.SubItems.Exists(R => R.GetAttribute("Id") == "rId" + id)) id++;
+                LiveXml Rel = Rels.CreateChild("Relationship");
+                Rel.SetAttribute("Id", "rId" + id);
+                Rel.SetAttribute("Type", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/sharedStrings");
+                Rel.SetAttribute("Target", "sharedStrings.xml");
+                LiveXml Types = new LiveXml(GetEntry(file_contentTypes).OpenReader());
+                LiveXml Override = Types.CreateChild("Override");
+                Override.SetAttribute("PartName", "/" + file_sharedStrings);
+                Override.SetAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.sharedStrings+xml");
+                foreach (var Part in new Dictionary<string, LiveXml> { { file_workbookRels, Rels }, { file_contentTypes, Types } })
+                {
+                    MemoryStream X = new MemoryStream();
+                    Part.Value.Save(X, true, false);
+                    X.Position = 0;
+                    zip.UpdateEntry(Part.Key, X);
+                    toDispose.Add(X);
+                }
+                hasSharedStrings = true;
+            }
             zip.Save(destination.GetOutputStream());
             destination.CloseOutputStream();
             // The streams stay open until zip.Save has read them into the output.
