@@ -102,6 +102,8 @@ namespace Tests
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
             request.AllowAutoRedirect = false;
+            // Under Mono a kept-alive connection can lose its reply when the listener stops at once.
+            request.KeepAlive = false;
             if (body != null)
             {
                 request.ContentType = type;
@@ -188,12 +190,9 @@ namespace Tests
             var exe = new VirtualExecutable(new[] { prefix }, false, Packer.Pack("#main=\r\nvar listener = new HttpListener()\r\nlistener.Prefixes.Add(args[0])\r\nlistener.Start()\r\n" +
                 "var ctx = listener.GetContext()\r\nvar con = new WebConnection(ctx.Request, ctx.Response)\r\ncon.Output = \"Hello \" + con.GetField(\"name\")\r\ncon.Close()\r\nlistener.Stop()\r\n"), out script);
             var running = exe.ExecuteAsync();
-            string answer = null;
-            for (int i = 0; i < 50 && answer == null; i++)
-            {
-                try { answer = Read(Request(prefix + "?name=Script", "GET", null)); }
-                catch (WebException) { Thread.Sleep(100); }
-            }
+            // Mono's listener can fail on a connection that arrives while it is starting.
+            WaitFor(() => { try { return ((HttpListener)script.GetVariable("listener")).IsListening; } catch { return false; } });
+            string answer = Read(Request(prefix + "?name=Script", "GET", null));
             running.Join(5000);
             Assert.Equal("Hello Script", answer);
         }
