@@ -20,6 +20,8 @@ namespace Tests
         [Fact]
         public void ValuesVariablesAndOperators()
         {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             var s = Main(@"var a = 5
 dim b = ""q\""x\\y\tz""
 new c = 2.5
@@ -42,7 +44,12 @@ x += 2
 x *= 3
 x++
 x--
-x--");
+x--
+var chain = 10 - 2 - 3
+var prec = 2 * 3 + 4
+var neg = 3 * -2
+Version ver = ""1.2.3""");
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
             Assert.Equal(5, s.GetVariable("a"));
             Assert.Equal("q\"x\\y\tz", s.GetVariable("b"));
             Assert.Equal(2.5, s.GetVariable("c"));
@@ -61,6 +68,10 @@ x--");
             Assert.Equal(8, s.GetVariable("pow"));
             Assert.Equal("73", s.GetVariable("cat"));
             Assert.Equal(8, s.GetVariable("x"));
+            Assert.Equal(5, s.GetVariable("chain"));
+            Assert.Equal(10, s.GetVariable("prec"));
+            Assert.Equal(-6, s.GetVariable("neg"));
+            Assert.Equal(new Version(1, 2, 3), s.GetVariable("ver"));
         }
 
         [Fact]
@@ -293,14 +304,16 @@ if(h ISNOT 2) { c = c & ""!"" }
 if(h != 3) { c = c & ""z"" }
 if(""ab"" MATCHES ""*b*a*"") { c = c & ""!"" }
 if(""ab"" MATCHES ""ab*b"") { c = c & ""!"" }
-if(""abc"" MATCHES ""a*c"") { c = c & ""A"" }");
-            Assert.Equal("abcdefghijklmnopqrstuvwxyzA", s.GetVariable("c"));
+if(""abc"" MATCHES ""a*c"") { c = c & ""A"" }
+var original = 1
+if(1 == original) { c = c & ""B"" }");
+            Assert.Equal("abcdefghijklmnopqrstuvwxyzAB", s.GetVariable("c"));
         }
 
         [Fact]
         public void DynamicCodeDeletesAndLineForms()
         {
-            var s = Main(@"exec ""var e1 = 4\r\nvar e2 = e1 * 2""
+            var s = Main(@"exec ""var e1 = 4\r\n  \r\nvar e2 = e1 * 2""
 set ""dyn"" = 42
 var l = new List<string>()
 l.Add(""a"")
@@ -338,7 +351,7 @@ delete args");
             Assert.False(s.Variables.ContainsKey("other"));
             Assert.True(s.Variables.ContainsKey("App"));
 
-            foreach (string line in new[] { "args = 5", "var App = 1", "set \"args\" = 1" })
+            foreach (string line in new[] { "args = 5", "args += 1", "var App = 1", "set \"args\" = 1", "get args = \"App\"" })
                 Assert.Contains("protected", Assert.Throws<AccessViolationException>(() => Main(line)).Message);
         }
 
@@ -365,6 +378,8 @@ var after = 1");
             Assert.Equal(7, s.GetVariable("cast"));
             Assert.False(s.Variables.ContainsKey("after"));
 
+            foreach (string line in new[] { "var t = Type.GetType(\"System.Threading.Thread\")", "var a = \"x\".GetType().Assembly", "var x = \"x\"\r\nx.GetType().Assembly.GetTypes()" })
+                Assert.Contains("not permitted", Assert.Throws<AccessViolationException>(() => Main(line)).Message);
             Assert.Contains("current directory", Assert.Throws<AccessViolationException>(() => Main("import Ionic.Zip ../DotNetZip.dll")).Message);
             foreach (string ns in new[] { "Drabevan.Reflection", "System.Reflection", "System.Threading", "System.Security", "Automation_Internals" })
                 Assert.Contains("not permitted", Assert.Throws<AccessViolationException>(() => Main("using " + ns)).Message);
@@ -397,11 +412,12 @@ var after = 1");
             manager.RaiseEvent("greet", "x", "3");
             Assert.Equal("x3Int32", manager.Interpretor.GetVariable("msg"));
 
+            manager.Add(new ScriptEventManager.ScriptEvent("none", new string[0], new Type[0], false, null));
             var ms = new MemoryStream();
             manager.Save(new StreamWriter(ms));
             var reloaded = new ScriptEventManager(new Interpretor());
             reloaded.Load(new StreamReader(new MemoryStream(ms.ToArray())), false);
-            Assert.Equal(2, reloaded.GetEvents().Length);
+            Assert.Equal(3, reloaded.GetEvents().Length);
             Assert.Equal(manager.GetEvent("greet").ParamTypes, reloaded.GetEvent("greet").ParamTypes);
             Assert.Equal(new[] { "who", "times" }, reloaded.GetEvent("greet").ParamNames);
             Assert.Equal("var msg = who & times & times.GetType().Name", reloaded.GetEvent("greet").Script[0]);
@@ -429,6 +445,8 @@ var after = 1");
             Assert.False(i.ValidateVariableName("Form").OK);
             Assert.False(i.ValidateVariableName("with").OK);
 
+            Assert.Equal(typeof(int[][]), i.FindObjectType("int[][]"));
+            Assert.Equal("System.Xml.Linq.XElement", i.FindObjectType("System.Xml.Linq.XElement").FullName);
             Assert.Equal("List<string>", Interpretor.TypeToString(typeof(List<string>)));
             Assert.Equal("int[,]", Interpretor.TypeToString(typeof(int[,])));
             Assert.Equal("System::Text::StringBuilder", Interpretor.TypeToString(typeof(StringBuilder), true));

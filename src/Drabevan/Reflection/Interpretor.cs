@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Data;
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -105,6 +106,17 @@ namespace Drabevan.Reflection
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Hands back what a member returned, unless it is of a banned class, or is a type that is;
+        /// so the ban also holds for what is reached through members, such as GetType().Assembly.
+        /// </summary>
+        private object Permitted(object value)
+        {
+            Type t = value as Type ?? (value == null ? null : value.GetType());
+            if (t != null && IsBanned(t.ToString())) { throw new AccessViolationException("The class of type '" + t.ToString() + "' is not permitted for use within scripts!"); }
+            return value;
         }
 
         /// <summary>
@@ -216,7 +228,7 @@ namespace Drabevan.Reflection
             if (DoEvents) { Application.DoEvents(); }
   
             scriptLine = scriptLine.Trim();
-            if (scriptLine.StartsWith("//")) { return; }//comment we don't care.
+            if (scriptLine.Length == 0 || scriptLine.StartsWith("//")) { return; }//blank or comment we don't care.
             if (scriptLine.Contains(";"))
             {
                 //trim the semi-colon off the end of the script line if nothing resembling a conditional is on the line, as interpreters
@@ -298,7 +310,7 @@ namespace Drabevan.Reflection
                     if (AllowExec) { Interpret_Exec(scriptLine, ExecutionReference); }
                     else { throw new AccessViolationException("The EXEC command has been disabled in this application, dynamic code execution is not permitted"); }
                 }
-                else if (lcaseScript.StartsWith("break"))
+                else if (lcaseScript == "break" || lcaseScript.StartsWith("break "))
                 {
                     Interpret_Break(scriptLine, ExecutionReference); //break short circuits the execution of the currently executing code, skipping to the end
                 }
@@ -313,7 +325,7 @@ namespace Drabevan.Reflection
                     //resolve what's left of the line.. could be a variable declaration, setter, or method call.
                     int lpIdx = scriptLine.IndexOf("(");
                     int eqIdx = scriptLine.IndexOf("=");
-                    if ((lpIdx > -1 && (eqIdx == -1 || eqIdx > lpIdx)) || scriptLine.StartsWith("try"))
+                    if ((lpIdx > -1 && (eqIdx == -1 || eqIdx > lpIdx)) || (scriptLine.StartsWith("try") && scriptLine.EndsWith("{")))
                     {
                         //method call
                         if (scriptLine.EndsWith(")")) { Interpret_MethodCall(scriptLine, ref context); }
@@ -607,7 +619,7 @@ namespace Drabevan.Reflection
             for (int i = 1; i < parts.Length - 1; i++)
             {
                 //get the nested objects, an indexed one through the interpreter as the first part
-                refl = new Reflected(parts[i].EndsWith("]") ? InterpretObject(ref refl, parts[i]) : refl.GetValue(parts[i]));
+                refl = new Reflected(parts[i].EndsWith("]") ? InterpretObject(ref refl, parts[i]) : Permitted(refl.GetValue(parts[i])));
             }
 
             if (ArrayDimensions != null)
@@ -671,6 +683,10 @@ namespace Drabevan.Reflection
                     else if (main_argument == "GET")
                     {
                         string varval = InterpretValue(obj).ToString();
+                        if (ProtectedVariables.Contains(varname))
+                        {
+                            throw new AccessViolationException(varname + " is a protected system variable and cannot be overwritten");
+                        }
                         SetVariable(varname, GetVariable(varval));
                     }
                 }
@@ -873,7 +889,7 @@ namespace Drabevan.Reflection
             for (i = 1; i < parts.Length - 1; i++)
             {
                 //get the nested objects
-                v1 = new Reflected(v1.GetValue(parts[i]));
+                v1 = new Reflected(Permitted(v1.GetValue(parts[i])));
             }
 
             if (scriptLine.EndsWith("++()"))
@@ -896,7 +912,7 @@ namespace Drabevan.Reflection
             int firstParens = scriptLine.IndexOf("(");
             int lastParens = FindEndBrace(scriptLine, firstParens);
             object[] pr = InterpretParams(scriptLine.Substring(firstParens + 1, lastParens - firstParens - 1));
-            Reflected next = new Reflected(v1.Execute(parts[parts.Length - 1], pr));
+            Reflected next = new Reflected(Permitted(v1.Execute(parts[parts.Length - 1], pr)));
             //continue the rest
             if (scriptLine.Length > lastParens + 1)
             {
@@ -1240,14 +1256,21 @@ namespace Drabevan.Reflection
             #region operator
             bool inQuotes = false;
             int parenstack = 0;
+            int split = -1;
             for (int i = 0; i < scriptSegment.Length; i++)
             {
                 if (scriptSegment[i] == '"') { if (i == 0 || scriptSegment[i - 1] != '\\') { inQuotes = !inQuotes; } }
                 if (!inQuotes) { if (scriptSegment[i] == '(' || scriptSegment[i] == '[') { parenstack++; } if (scriptSegment[i] == ')' || scriptSegment[i] == ']') { parenstack--; } }
-                if (!inQuotes && parenstack == 0 && Array.IndexOf(Operators, scriptSegment[i]) > -1 && i > 0)
+                //an operator straight after another one is a sign, as in 3 * -2
+                if (!inQuotes && parenstack == 0 && Array.IndexOf(Operators, scriptSegment[i]) > -1 && i > 0 && Array.IndexOf(Operators, scriptSegment.Substring(0, i).TrimEnd().LastOrDefault()) == -1)
                 {
-                    return Reflector.UseOperator(InterpretValue(scriptSegment.Substring(0, i).Trim()), InterpretValue(scriptSegment.Substring(i + 1).Trim()), scriptSegment[i]);
+                    //split at the loosest binding operator: & before + and -, before * / and %, before ^; the rightmost of equals, but the leftmost ^
+                    if (split == -1 || Binding(scriptSegment[i]) < Binding(scriptSegment[split]) || (Binding(scriptSegment[i]) == Binding(scriptSegment[split]) && scriptSegment[i] != '^')) { split = i; }
                 }
+            }
+            if (split > -1)
+            {
+                return Reflector.UseOperator(InterpretValue(scriptSegment.Substring(0, split).Trim()), InterpretValue(scriptSegment.Substring(split + 1).Trim()), scriptSegment[split]);
             }
             #endregion
 
@@ -1302,23 +1325,24 @@ namespace Drabevan.Reflection
                 {
                     try
                     {
+                        //a literal's decimal point is a point whatever the culture
                         if (lscriptSegment.EndsWith("f"))
                         {
-                            return Single.Parse(scriptSegment.Substring(0, scriptSegment.Length - 1));
+                            return Single.Parse(scriptSegment.Substring(0, scriptSegment.Length - 1), System.Globalization.CultureInfo.InvariantCulture);
                         }
                         else if (lscriptSegment.EndsWith("d"))
                         {
-                            return Double.Parse(scriptSegment.Substring(0, scriptSegment.Length - 1));
+                            return Double.Parse(scriptSegment.Substring(0, scriptSegment.Length - 1), System.Globalization.CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            if (scriptSegment.Contains(".")) { return Double.Parse(scriptSegment); }
+                            if (scriptSegment.Contains(".")) { return Double.Parse(scriptSegment, System.Globalization.CultureInfo.InvariantCulture); }
                             else { return Int32.Parse(scriptSegment); }
                         }
                     }
                     catch
                     {
-                        return Double.Parse(scriptSegment);
+                        return Double.Parse(scriptSegment, System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
                 catch (Exception ex) { throw new FormatException("Unable to interpet numeric value of " + scriptSegment, ex); }
@@ -1328,6 +1352,11 @@ namespace Drabevan.Reflection
             //just an object we need to get the type of
             Reflected re = null;
             return InterpretObject(ref re, scriptSegment);
+        }
+
+        private static int Binding(char op)
+        {
+            return op == '&' ? 0 : op == '+' || op == '-' ? 1 : op == '^' ? 3 : 2;
         }
 
         public object InterpretObject(ref Reflected context, string scriptSegment)
@@ -1385,7 +1414,7 @@ namespace Drabevan.Reflection
                     ReflectedMember rr = r[0];
                     if (rr.IsFieldOrProperty)
                     {
-                        context = new Reflected(context.GetValue(tryToInterpret));
+                        context = new Reflected(Permitted(context.GetValue(tryToInterpret)));
                         if (scriptSegment.Length > tryToInterpret.Length + 1) //we may have more to chain
                         {
                             return InterpretObject(ref context, scriptSegment.Substring(tryToInterpret.Length + 1));
@@ -1400,7 +1429,7 @@ namespace Drabevan.Reflection
                     {
                         int firstParens = scriptSegment.IndexOf("(");
                         int lastParens = FindEndBrace(scriptSegment, firstParens);
-                        object mret = context.Execute(tryToInterpret, InterpretParams(scriptSegment.Substring(firstParens + 1, lastParens - firstParens - 1), rr.Name == "If" && context.WrappedType.Name == "Script"));
+                        object mret = Permitted(context.Execute(tryToInterpret, InterpretParams(scriptSegment.Substring(firstParens + 1, lastParens - firstParens - 1), rr.Name == "If" && context.WrappedType.Name == "Script")));
                         if (lastParens < scriptSegment.Length - 1)
                         {
                             Reflected mcont = new Reflected(mret);
@@ -1653,7 +1682,8 @@ namespace Drabevan.Reflection
                     {
                         if (scriptUSeg.Length - i > Linkers[k].Length)
                         {
-                            if (scriptUSeg.Substring(i, Linkers[k].Length) == Linkers[k] && i > 0)
+                            //a word linker is one only where the word ends, so "original" holds no OR
+                            if (scriptUSeg.Substring(i, Linkers[k].Length) == Linkers[k] && i > 0 && (!char.IsLetter(Linkers[k][0]) || !(char.IsLetterOrDigit(scriptUSeg[i + Linkers[k].Length]) || scriptUSeg[i + Linkers[k].Length] == '_')))
                             {
                                 if (scriptUSeg[i - 1] == ' ')
                                 {

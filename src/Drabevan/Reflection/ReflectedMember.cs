@@ -280,10 +280,9 @@ namespace Drabevan.Reflection
 
             foreach (var pi in pinfo)
             {
-                // The "ref " prefix is written only for IsRetval parameters, so ordinary by-ref
-                // parameters show no prefix.
+                // A by-ref parameter that is not out is written with "ref ".
                 p += (pi.IsOut ? "out " : "") +
-                    (pi.IsRetval ? "ref " : "") +
+                    (pi.ParameterType.IsByRef && !pi.IsOut ? "ref " : "") +
                     pi.ParameterType.Name + " " + pi.Name + ", ";
             }
 

@@ -155,9 +155,9 @@ namespace Drabevan.Reflection {
 			} catch {
 				// Try parse cast
 				try{
-					// The type checked for Parse here is string itself, not the target type.
+					// A string goes to the target type's own Parse.
 					if (obj.GetType() == typeof(string)) {
-						Reflected p = new Reflected (obj.GetType ());
+						Reflected p = new Reflected (toType);
 						if (p.HasMember ("Parse")) {
 							return p.Execute ("Parse", new object[]{ obj });
 						}
@@ -401,10 +401,9 @@ namespace Drabevan.Reflection {
 							if(name[i] == ','){
 								rank++;
 							} else if(name[i] == ']'){
-								// MakeArrayType(1) gives a multi-dimensional type of rank 1, which
-								// is a different type from a plain vector made with
-								// MakeArrayType().
-								arrayed = arrayed.MakeArrayType(rank);
+								// A group without commas is a plain vector; MakeArrayType(1)
+								// would give a different, multi-dimensional type of rank 1.
+								arrayed = rank == 1 ? arrayed.MakeArrayType() : arrayed.MakeArrayType(rank);
 								rank = 1;
 							}
 						}
@@ -417,7 +416,7 @@ namespace Drabevan.Reflection {
 		
 		/// <summary>
 		/// This is the last resort and loads assemblies by name. For "A.B.C" it loads assembly
-		/// "A.B" and looks up "C" with the namespace dropped; load failures are swallowed.
+		/// "A.B" and looks up "A.B.C" in it; load failures are swallowed.
 		/// </summary>
 		private static Type FindObjectTypeElusive(string name){
 			Type found = null;
@@ -431,8 +430,7 @@ namespace Drabevan.Reflection {
 			if(name.Contains(".")){
 				try{
 					string asmName = name.Substring(0, name.LastIndexOf("."));
-					string typeName = name.Substring(asmName.Length + 1);
-					found = Assembly.Load(asmName).GetType(typeName);
+					found = Assembly.Load(asmName).GetType(name);
 				}catch{
 				}
 				if(found != null){
@@ -739,7 +737,8 @@ namespace Drabevan.Reflection {
 					}else if(enumType == typeof(long)){
 						return Cast((long)obj1 | (long)obj2, obj1.GetType());
 					} else {
-						return ExecuteStatic(Enum.GetUnderlyingType(obj1.GetType()), "op_BitwiseOr", new object[]{obj1, obj2});
+						// Primitives have no op_BitwiseOr, so other underlying types combine as long.
+						return Enum.ToObject(obj1.GetType(), Convert.ToInt64(obj1) | Convert.ToInt64(obj2));
 					}
 				}
 				// The result is cast back to the left operand's type, so 7 / 2 with int operands

@@ -241,7 +241,8 @@ namespace Drabevan.Reflection
                 if (parms.Length > 0)
                     parms = parms.Substring(0, parms.Length - 1);
                 swr.WriteLine("#" + se.Name + "=" + parms);
-                foreach (string str in se.Script)
+                // An unscripted event may hold no script at all, and writes its header alone.
+                foreach (string str in se.Script ?? new string[0])
                 {
                     swr.WriteLine(str);
                 }
@@ -296,6 +297,8 @@ namespace Drabevan.Reflection
                         this.Add(cur_event);
                     }
 
+                    // Lines before the first header belong to no event.
+                    cur_script.Clear();
                     cur_event = new ScriptEvent();
                     cur_event.StronglyTyped = true;
                     List<string> names = new List<string>();
