@@ -46,9 +46,12 @@ namespace Automation_Internals
 		void _loadFile(string filename)
 		{
 			FileStream fs=new FileStream(filename,FileMode.Open,FileAccess.Read);
-			_loadStream(fs);
-			fs.Close();
-			fs.Dispose();
+			try{
+				_loadStream(fs);
+			}finally{
+				fs.Close();
+				fs.Dispose();
+			}
 		}
 		void _loadBytes(byte[] data)
 		{
@@ -57,43 +60,55 @@ namespace Automation_Internals
 			fs.Close();
 			fs.Dispose();
 		}
+		/// <summary>
+		/// Reads until count bytes are in, as one Read may hand back fewer.
+		/// </summary>
+		static void _read(Stream strm,byte[] buffer,int offset,int count)
+		{
+			int read;
+			while(count>0 && (read=strm.Read(buffer,offset,count))>0)
+			{
+				offset+=read;
+				count-=read;
+			}
+		}
 		void _loadStream(Stream strm)
 		{
 			GZipStream gs=new GZipStream(strm,CompressionMode.Decompress,true);
 			byte[] sData=new byte[4];
 			
-			gs.Read(sData,0,4);
+			_read(gs,sData,0,4);
 			int size=BitConverter.ToInt32(sData,0);
 			byte[] uuidData=new byte[size];
-			gs.Read(uuidData,0,size);
+			_read(gs,uuidData,0,size);
 			string uuid=Encoding.UTF8.GetString(uuidData);
 			GUID=uuid;
 			
 			byte[] password=InBuilt.PasswordToKey(GUID);
 			
-			gs.Read(sData,0,4);
+			_read(gs,sData,0,4);
 			size=BitConverter.ToInt32(sData,0);
 			byte[] scriptData=new byte[size];
-			gs.Read(scriptData,0,size);
+			_read(gs,scriptData,0,size);
 			scriptData=InBuilt.EncryptData(scriptData,password);
 			string script=Encoding.UTF8.GetString(scriptData);
 			Script=script;
 			
 			if(gs.ReadByte()==(int)1)
 			{
-				gs.Read(sData,0,4);
+				_read(gs,sData,0,4);
 				size=BitConverter.ToInt32(sData,0);
 				byte[] htmlData=new byte[size];
-				gs.Read(htmlData,0,size);
+				_read(gs,htmlData,0,size);
 				htmlData=InBuilt.EncryptData(htmlData,password);
 				string html=Encoding.UTF8.GetString(htmlData);
 				PreHTML=html;
 			}
 			
-			gs.Read(sData,0,4);
+			_read(gs,sData,0,4);
 			size=BitConverter.ToInt32(sData,0);
 			embeddedResourceData=new byte[size];
-			gs.Read(embeddedResourceData,0,size);
+			_read(gs,embeddedResourceData,0,size);
 			embeddedResourceData=InBuilt.EncryptData(embeddedResourceData,password);
 			
 			Attributes=(Dictionary<string,object>)Serializer.DeSerializeObject(gs);

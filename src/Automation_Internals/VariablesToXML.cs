@@ -96,8 +96,9 @@ namespace Automation_Internals {
 						
 						try{
 							// Members go one indent deeper and items two, so the depth limit
-							// counts indent levels rather than object tiers.
-							if(indent == 4){
+							// counts indent levels rather than object tiers, and items can step
+							// over 4.
+							if(indent >= 4){
 								wtr.WriteLine(tabs + IndentChar + "... Data hidden, only showing up to 3 tiers deep");
 							}else{
 								foreach(ReflectedMember rfm in kvp.Value.GetAll()){
@@ -123,7 +124,7 @@ namespace Automation_Internals {
 							}
 						}catch{
 						}
-						if(kvp.Value.GetIterableType() != null){
+						if(indent < 4 && kvp.Value.GetIterableType() != null){
 							wtr.WriteLine(tabs + IndentChar + "<"+TagItems+">");
 							try{
 								// Enumerates through GetEnumerator by reflection; items are named

@@ -261,7 +261,7 @@ namespace Automation_Internals
             }
             catch(Exception err)
             {
-                if (this.CatchExceptionsToEvent)
+                if (this.CatchExceptionsToEvent && this.ScriptExceptionThrown != null)
                 {
                     this.ScriptExceptionThrown(this, err);
                 }
@@ -310,11 +310,14 @@ namespace Automation_Internals
 
                 // While listed here, the interpreter receives IsExiting changes.
                 IsolatedInterpreters.Add(TempScriptExecutor);
-                // Only the requested sub is loaded, so it cannot see the other subs or
-                // script-level state.
-                TempScript.Load(Script.Events[Sub]);
-                TempScript.RaiseEvent(Sub, param);
-                IsolatedInterpreters.Remove(TempScriptExecutor);
+                try
+                {
+                    // Only the requested sub is loaded, so it cannot see the other subs or
+                    // script-level state.
+                    TempScript.Load(Script.Events[Sub]);
+                    TempScript.RaiseEvent(Sub, param);
+                }
+                finally { IsolatedInterpreters.Remove(TempScriptExecutor); }
             }
         }
 
@@ -465,7 +468,8 @@ namespace Automation_Internals
                 resources = null;
             }
             catch { }
-            try { lock (poolLock) { InstancePool.Remove(this.InstanceID); } }
+            // An instance that never registered holds no pool entry of its own to remove.
+            try { lock (poolLock) { if (InstancePool.ContainsKey(this.InstanceID) && InstancePool[this.InstanceID] == this) InstancePool.Remove(this.InstanceID); } }
             catch { }
         }
     }
