@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
@@ -116,6 +117,11 @@ namespace Tests
         {
             Image normal = new Bitmap(30, 10), over = new Bitmap(1, 1), down = new Bitmap(1, 1);
             var button = new Button { ImageNormal = normal, ImageMouseOver = over, ImageMouseDown = down };
+            var raised = new List<string>();
+            button.MouseEnter += (s, e) => raised.Add("enter");
+            button.MouseDown += (s, e) => raised.Add("down");
+            button.MouseUp += (s, e) => raised.Add("up");
+            button.MouseLeave += (s, e) => raised.Add("leave");
             Assert.Equal(new Size(30, 10), button.Size);
             Assert.Same(normal, button.Image);
             foreach (var step in new[] { Tuple.Create("enter", over), Tuple.Create("down", down), Tuple.Create("up", over), Tuple.Create("leave", normal) })
@@ -123,6 +129,7 @@ namespace Tests
                 button.Act(step.Item1);
                 Assert.Same(step.Item2, button.Image);
             }
+            Assert.Equal(new[] { "enter", "down", "up", "leave" }, raised);
         }
 
         class Overlay : Blackout

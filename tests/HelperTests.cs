@@ -28,6 +28,7 @@ namespace Tests
             Assert.Equal("This is an apple. Then a car. I don't know.", InBuilt.Punctuate("this is a apple. then an car. i dont know"));
             Assert.Equal("Done!", InBuilt.Punctuate("done!"));
             Assert.Equal("A car stopped. An apple fell.", InBuilt.Punctuate("an car stopped. a apple fell"));
+            Assert.Equal("We want it, it can't went.", InBuilt.Punctuate("we want it, it cant went"));
             Assert.Equal("an", InBuilt.GetAnOrA("orange"));
             Assert.Equal("a", InBuilt.GetAnOrA("pear"));
             Assert.Equal(new[] { "1", "2" }, InBuilt.BetweenMany("<b>1</b> x <b>2</b>", "b"));
@@ -203,6 +204,7 @@ namespace Tests
             InBuilt.StreamToStream(new MemoryStream(new byte[] { 1, 2, 3 }), to);
             InBuilt.StreamToStream(new MemoryStream(new byte[] { 4 }), to, 1);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, to.ToArray());
+            Assert.Throws<EndOfStreamException>(() => InBuilt.StreamToStream(new MemoryStream(new byte[] { 5 }), to, 2));
             Assert.Equal("text", InBuilt.StreamToString(new MemoryStream(Encoding.UTF8.GetBytes("text"))));
 
             var ini = InBuilt.ReadINI(new InMemoryFile(Encoding.UTF8.GetBytes("top=1\r\n; comment\r\n[Main]\r\nkey=value ; note\r\nkey=second\r\nspaced = yes\r\n\r\n[other]\r\nx=\r\n")));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Automation;
@@ -37,7 +38,13 @@ namespace Tests
             Assert.Equal(new[] { new Rectangle(20, 2, 4, 3), new Rectangle(5, 7, 4, 3) }, InBuilt.FindImageWithinImage(main, piece, false));
             Assert.Equal(new[] { new Rectangle(20, 2, 4, 3) }, InBuilt.FindImageWithinImage(main, piece, true));
             Assert.Empty(InBuilt.FindImageWithinImage(Pattern(30, 20, 3), piece, false));
-            Assert.Equal(new[] { Rectangle.Empty }, InBuilt.FindImageWithinImage(piece, main, false));
+            Assert.Empty(InBuilt.FindImageWithinImage(piece, main, false));
+            var blitz = new BitmapBlitzer(new Bitmap(2, 1));
+            blitz.Read();
+            blitz.Skip();
+            Assert.Equal(new Point(1, 0), blitz.Location);
+            Assert.Equal(0, blitz.AtByte);
+            blitz.Dispose();
 
             var row = Pattern(4, 1, 6);
             var wrapped = Pattern(10, 3, 7);
@@ -222,6 +229,10 @@ namespace Tests
             Assert.Equal("", sheet.GetCellValue("C1"));
             sheet.SetCell("C1", "6", null);
             Assert.Equal("6", sheet.GetCellValue("C1"));
+            sheet.SetCell("D1", "1,000", null);
+            sheet.SetCell("E1", "NaN", null);
+            Assert.Equal("s", sheet.GetCell("D1").XmlSource.GetAttribute("t"));
+            Assert.Equal("s", sheet.GetCell("E1").XmlSource.GetAttribute("t"));
 
             var numbersBook = new MSExcelWorkbook(new InMemoryFile(MakeWorkbook(null)));
             var numbers = numbersBook.GetSheet(0);
@@ -232,6 +243,19 @@ namespace Tests
             Assert.Contains("<Relationship Id=\"rId2\" Type=\"" + Rel + "sharedStrings\" Target=\"sharedStrings.xml\" />", Entry(saved, "xl/_rels/workbook.xml.rels"));
             Assert.Contains("<Override PartName=\"/xl/sharedStrings.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sharedStrings+xml\" />", Entry(saved, "[Content_Types].xml"));
             Assert.Equal("some text", new MSExcelWorkbook(new InMemoryFile(saved)).GetSheet(0).GetCellValue("B1"));
+
+            string gap = MakeWorkbook();
+            using (var zip = Ionic.Zip.ZipFile.Read(gap))
+            {
+                zip.UpdateEntry("xl/workbook.xml", "<workbook xmlns=\"" + Main + "\"><sheets><sheet name=\"Data\" sheetId=\"1\"/><sheet name=\"Other\" sheetId=\"3\"/></sheets></workbook>");
+                zip.Save();
+            }
+            var gapped = new MSExcelWorkbook(new InMemoryFile(gap));
+            Assert.Equal(new[] { "Data", "Other" }, gapped.GetAllSheets().Select(s => s.Name));
+            Assert.Equal("Other", gapped.GetSheet("other").Name);
+            gapped.GetSheet(0).SetCell("A1", "x", null);
+            gapped.Save(new InMemoryFile(saved));
+            Assert.Equal("x", new MSExcelWorkbook(new InMemoryFile(saved)).GetSheet(0).GetCellValue("A1"));
         }
 
         [Fact]

@@ -75,11 +75,7 @@ namespace Tests
 
             accepted.StopAndClose();
             server.StopAndClose();
-            for (int i = 0; i < 20 && lost == null; i++)
-            {
-                client.Send(2, new byte[100000]);
-                Thread.Sleep(50);
-            }
+            WaitFor(() => lost != null);
             Assert.NotNull(lost);
             client.Stop();
             client.Close();

@@ -81,6 +81,10 @@ namespace Tests
             WeeThread.WaitForAllThreadsToFinish();
             Assert.Equal(25, quick.GetReturn("sq"));
             Assert.Equal(2, WeeThread.Read_ThreadSafe_Integer("done"));
+
+            Start(2, 300).Dispose();
+            Start(3, 0).AwaitCompletion();
+            WeeThread.WaitForAllThreadsToFinish();
         }
 
         [Fact]

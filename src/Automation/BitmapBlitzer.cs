@@ -48,15 +48,15 @@ namespace Automation{
             Y = 0;
         }
         /// <summary>
-        /// S tracks the byte offset within the current pixel. X advances by whole pixels and wraps
-        /// into Y at Width; row padding is not accounted for.
+        /// S tracks the byte offset within the current pixel; the whole pixels it then holds move X
+        /// on, which wraps into Y at Width; row padding is not accounted for.
         /// </summary>
         public void Increment(int count) {
             ptr += count;
             ABS += count;
             S += count;
-            X += (int)Math.Floor((decimal)count / (decimal)stride);
-            S -= ((int)Math.Floor((decimal)count / (decimal)stride) * stride);
+            X += (int)Math.Floor((decimal)S / (decimal)stride);
+            S -= ((int)Math.Floor((decimal)S / (decimal)stride) * stride);
             while (X >= Width) { X -= Width; Y++; }
         }
 

@@ -79,7 +79,7 @@ namespace Automation
         {
             if (search_image.Width > main_image.Width || search_image.Height > main_image.Height)
             {
-                return new List<Rectangle>(new Rectangle[] { Rectangle.Empty });
+                return new List<Rectangle>();
             }
 
             BitmapBlitzer main = new BitmapBlitzer(main_image);
@@ -482,10 +482,14 @@ namespace Automation
                     }
                 }
 
-                // Check to see if don't should be don't!
+                // Check to see if dont should be don't! Only a word that is a contraction without
+                // its apostrophe gets one, so want and went stay as they are.
+                int wordStart = i;
+                while (wordStart > 0 && char.IsLetter(ltext[wordStart - 1])) wordStart--;
                 if (
                     i + 2 <= ltext.Length &&
-                    i > 0 && ltext.Substring(i, 2) == "nt")
+                    i > 0 && ltext.Substring(i, 2) == "nt" &&
+                    Array.IndexOf(new string[] { "do", "does", "did", "ca", "wo", "is", "are", "was", "were", "has", "have", "had", "could", "should", "would", "must", "need", "ai" }, ltext.Substring(wordStart, i - wordStart).ToLower()) > -1)
                 {
                     if (i + 2 == ltext.Length || !char.IsLetterOrDigit(ltext[i + 2]))
                     {
@@ -865,13 +869,11 @@ namespace Automation
                 int read = FromStream.Read(buffer, 0, buffer.Length);
                 if (read == 0)
                 {
+                    // A source that has ended gives nothing more, however long it is waited on.
                     if (TotalRead >= Length)
                         break;
                     else
-                    {
-                        System.Threading.Thread.Sleep(0);
-                        continue;
-                    }
+                        throw new EndOfStreamException("The source ended after " + TotalRead + " of " + Length + " bytes");
                 }
 
                 TotalRead += read;
@@ -932,7 +934,7 @@ namespace Automation
             // add in some key extenders (besed on transpose of certain characters into the password
 
             byte[] KeyMaterial = Encoding.UTF8.GetBytes(Password);
-            int Addition = KeyMaterial[0] + KeyMaterial[KeyMaterial.Length-1] + Password.Length;
+            int Addition = (KeyMaterial.Length > 0 ? KeyMaterial[0] + KeyMaterial[KeyMaterial.Length-1] : 0) + Password.Length;
             if (KeyMaterial.Length > 4) Addition += KeyMaterial[2] + KeyMaterial[KeyMaterial.Length-2];
 
             Random rnd = new Random(Addition);

@@ -39,10 +39,11 @@ namespace Automation
                 if (XmlSource.GetChild("v") == null) XmlSource.CreateChild("v");
                 try
                 {
-                    // Anything double.Parse accepts is stored inline as a number with no type
-                    // attribute; everything else drops to the catch and goes through the shared
-                    // text table.
-                    double.Parse(SetValue);
+                    // A finite number written the way the file writes numbers is stored inline
+                    // with no type attribute; everything else, such as "1,000" or "NaN", drops to
+                    // the catch and goes through the shared text table.
+                    double number = double.Parse(SetValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
+                    if (double.IsNaN(number) || double.IsInfinity(number)) throw new System.FormatException();
                     XmlSource.GetChild("v").Value = SetValue;
                     XmlSource.SetAttribute("t", null);
                 }

@@ -48,6 +48,8 @@ namespace Automation
             }
             catch (Exception)
             {
+                if (zip != null) zip.Dispose();
+                if (inputStream != null) inputStream.Dispose();
                 // Any load failure, including a missing part, is reported as this one exception
                 // type.
                 throw new InvalidDataException("File is not a valid xlsx file. Or it is newer than expected");
@@ -128,8 +130,8 @@ namespace Automation
             {
                 int spreadsheetNumber = i + 1;
                 var M = Sheets[i];
-                // A null slot from a sheetId gap throws here when Save runs.
-                if (M.ChangeStatus != ChangeIndicator.Modified) continue;
+                // A null slot from a sheetId gap has nothing to write.
+                if (M == null || M.ChangeStatus != ChangeIndicator.Modified) continue;
                 MemoryStream X = new MemoryStream();
                 // The dimension is refreshed just before serialising so it covers any added cells.
                 M.UpdateSpan();
@@ -194,21 +196,22 @@ namespace Automation
         {
             List<MSExcelSheet> RetVal = new List<MSExcelSheet>();
             for (int i = 0; i < Sheets.Count; i++)
-                RetVal.Add(GetSheet(i));
+                if (Sheets[i] != null) RetVal.Add(GetSheet(i));
             return RetVal;
         }
         public MSExcelSheet GetSheet(int index)
         {
             if (index < 0 || index >= Sheets.Count) throw new IndexOutOfRangeException();
-            // Loads the sheet XML on first access; a sheet without a matching part stays unloaded.
-            if (Sheets[index].XmlSource == null)
+            // Loads the sheet XML on first access; a sheet without a matching part stays unloaded,
+            // and a sheetId gap gives null.
+            if (Sheets[index] != null && Sheets[index].XmlSource == null)
                 LoadSheet(Sheets[index], index);
             return Sheets[index];
         }
         public MSExcelSheet GetSheet(string name)
         {
             for(int i = 0;i<Sheets.Count;i++)
-                if (Sheets[i].Name.ToLower() == name.ToLower())
+                if (Sheets[i] != null && Sheets[i].Name.ToLower() == name.ToLower())
                     return GetSheet(i);
             return null;
         }

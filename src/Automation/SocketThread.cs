@@ -231,9 +231,10 @@ namespace Automation
 		{
 			try{
 				int avail=sock.Available;
-				if(avail>0)
+				//readable with nothing waiting means the peer has closed, and the receive reads 0
+				if(avail>0 || sock.Poll(0,SelectMode.SelectRead))
 				{
-					byte[] data=new byte[avail>BufferSize?BufferSize:avail];
+					byte[] data=new byte[avail>BufferSize?BufferSize:Math.Max(avail,1)];
 					int read=sock.Receive(data,data.Length,SocketFlags.None);
 					if(read>0)
 					{
@@ -242,6 +243,7 @@ namespace Automation
 						reading.AddRange(received);
 						RaisePacket();
 					}
+					else throw new SocketException((int)System.Net.Sockets.SocketError.Disconnecting);
 				}
 			}catch(System.Exception ex)
 			{

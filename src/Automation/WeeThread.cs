@@ -57,7 +57,7 @@ namespace Automation
         private void constr(string MethodName, object[] InputParam, string[] ReturnParamNames)
         {
             // Blocks the caller, polling every 50 ms, until a tracked thread finishes or is
-            // aborted.
+            // aborted. The list is shared by every thread, so each use of it holds its lock.
             while (Threads.Count >= MaximumConcurrentThreads)
             {
                 TrackThreads();
@@ -70,7 +70,7 @@ namespace Automation
             this.t.Start(new object[] { MethodName, InputParam });
             Thread.Sleep(10);
 
-            Threads.Add(this);
+            lock (Threads) Threads.Add(this);
             TrackThreads();
         }
 
@@ -83,7 +83,7 @@ namespace Automation
         private static void TrackThreads()
         {
             bool found = true;
-            while (found)
+            lock (Threads) while (found)
             {
                 found = false;
                 foreach (WeeThread w in Threads)
@@ -100,7 +100,9 @@ namespace Automation
 
         public static void TerminateAll()
         {
-            foreach (WeeThread w in Threads)
+            WeeThread[] all;
+            lock (Threads) all = Threads.ToArray();
+            foreach (WeeThread w in all)
             {
                 try
                 {
@@ -167,6 +169,8 @@ namespace Automation
 
         public void Dispose()
         {
+            // A disposed thread has no state left to track.
+            lock (Threads) Threads.Remove(this);
             outParams = null;
             outValues = null;
             t = null;
@@ -268,7 +272,8 @@ namespace Automation
         /// </summary>
         private void RetrieveValues()
         {
-            if (outValues == null && (Thread.CurrentThread == this.t || this.t.ThreadState == System.Threading.ThreadState.Stopped) && outParams != null)
+            // A thread disposed while it ran has no names left, and no thread to ask.
+            if (outValues == null && outParams != null && (Thread.CurrentThread == this.t || this.t.ThreadState == System.Threading.ThreadState.Stopped))
             {
                 outValues = new object[outParams.Length];
                 for (int a = 0; a < outParams.Length; a++)

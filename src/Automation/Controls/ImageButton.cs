@@ -34,6 +34,7 @@ namespace Automation.Controls
 
         // Setup Events
         protected override void OnCreateControl() {
+            base.OnCreateControl();
             Image = ImageNormal;
         }
         /// <summary>
@@ -41,18 +42,22 @@ namespace Automation.Controls
         /// that state.
         /// </summary>
         protected override void OnMouseEnter(EventArgs e) {
+            base.OnMouseEnter(e);
             Image = ImageMouseOver;
             this.Refresh();
         }
         protected override void OnMouseLeave(EventArgs e) {
+            base.OnMouseLeave(e);
             Image = ImageNormal;
             this.Refresh();
         }
         protected override void OnLostFocus(EventArgs e) {
+            base.OnLostFocus(e);
             Image = ImageNormal;
             this.Refresh();
         }
         protected override void OnMouseDown(MouseEventArgs e) {
+            base.OnMouseDown(e);
             Image = ImageMouseDown;
             this.Refresh();
         }
@@ -61,6 +66,7 @@ namespace Automation.Controls
         /// control.
         /// </summary>
         protected override void OnMouseUp(MouseEventArgs e) {
+            base.OnMouseUp(e);
             Image = ImageMouseOver;
             this.Refresh();
         }
