@@ -56,18 +56,33 @@ namespace Automation {
         /// <param name="address"></param>
         /// <returns></returns>
         public static ActiveDirectoryObject GetObject(string address) {
-            // The address is cut at ",OU=", or where it has none at its first comma. The part
-            // before it becomes the filter and the rest becomes the search root.
-            int ou = address.IndexOf(",OU=");
-            if (ou == -1) ou = address.IndexOf(',');
-            string c = address.Substring(0, ou);
-            string s = "LDAP://" + address.Substring(ou + 1);
-            // Each call builds a full ActiveDirectoryObject, which in turn resolves its own
-            // memberof entries, so group lookups recurse through nested groups.
-            List<ActiveDirectoryObject> obj = FindObjects(c, s, 1);
-            if (obj.Count > 0) return obj[0];
-            return null;
+            // A group met again while its own memberships are still being resolved, as groups
+            // nested in a circle are, is not followed a second time.
+            if (resolving == null) resolving = new List<string>();
+            if (resolving.Contains(address)) return null;
+            resolving.Add(address);
+            try {
+                // The address is cut at ",OU=", or where it has none at its first comma that is not
+                // escaped. The part before it becomes the filter and the rest becomes the search root.
+                int ou = address.IndexOf(",OU=");
+                if (ou == -1) ou = address.IndexOf(',');
+                while (ou > 0 && address[ou - 1] == '\\') ou = address.IndexOf(',', ou + 1);
+                string c = address.Substring(0, ou);
+                // The name loses its address escapes and takes the filter's.
+                int eq = c.IndexOf('=') + 1;
+                c = c.Substring(0, eq) + EscapeFilterValue(c.Substring(eq).Replace("\\,", ","));
+                string s = "LDAP://" + address.Substring(ou + 1);
+                // Each call builds a full ActiveDirectoryObject, which in turn resolves its own
+                // memberof entries, so group lookups recurse through nested groups.
+                List<ActiveDirectoryObject> obj = FindObjects(c, s, 1);
+                if (obj.Count > 0) return obj[0];
+                return null;
+            } finally {
+                resolving.Remove(address);
+            }
         }
+        [ThreadStatic]
+        private static List<string> resolving;
 
         #region Find Objects
         /// <summary>
@@ -101,26 +116,26 @@ namespace Automation {
             // whole default domain.
             DirectoryEntry dEntry = new DirectoryEntry(location);
             dEntry.AuthenticationType = AuthenticationTypes.Secure;
+            DirectorySearcher dSearcher = null;
             try {
                 // apply our LDAP query
-                DirectorySearcher dSearcher = new DirectorySearcher(dEntry, filter);
+                dSearcher = new DirectorySearcher(dEntry, filter);
                 dSearcher.SearchScope = SearchScope.Subtree;
 
                 // query Active Directory using FindAll - searching the ENTIRE Active Directory forest
-                SearchResultCollection sResults = dSearcher.FindAll();
-
-                // The counter is compared before each result is kept, so at most records are kept.
-                int recordCount = 0;
-                foreach (SearchResult sr in sResults) {
-                    if (records != -1) {
-                        if (recordCount++ == records) break;
+                using (SearchResultCollection sResults = dSearcher.FindAll()) {
+                    // The counter is compared before each result is kept, so at most records are kept.
+                    int recordCount = 0;
+                    foreach (SearchResult sr in sResults) {
+                        if (records != -1) {
+                            if (recordCount++ == records) break;
+                        }
+                        ret.Add(new ActiveDirectoryObject(sr.Properties));
                     }
-                    ret.Add(new ActiveDirectoryObject(sr.Properties));
                 }
-
-                // Dispose of DirectorySearcher object
-                dSearcher.Dispose();
             } catch { } finally {
+                // Dispose of DirectorySearcher object
+                if (dSearcher != null) dSearcher.Dispose();
                 // Close and Dispose of DirectoryEntry object
                 dEntry.Close();
                 dEntry.Dispose();

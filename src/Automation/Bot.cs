@@ -194,9 +194,10 @@ namespace Automation
                                 // permissions, 5 and 6 are month and day, 7 is the time or year,
                                 // and 8 onwards is the name.
                                 String[] mLine = l.Replace("   ", " ").Replace("  ", " ").Replace("  ", " ").Split(' ');
-                                // Takes the tail after the last double space; the name is taken
-                                // from here when the token list is too short to hold it.
-                                String[] large = l.Substring(l.LastIndexOf("  ")).Split(' ');
+                                // Takes the tail after the last double space, or the whole line
+                                // where there is none; the name is taken from here when the token
+                                // list is too short to hold it.
+                                String[] large = l.Substring(Math.Max(0, l.LastIndexOf("  "))).Split(' ');
 
                                 FtpFile f = new FtpFile();
                                 f.OnServer = connection;
@@ -933,9 +934,9 @@ namespace Automation
         {
             try
             {
-                // Asks the parent to give focus and selection to this element: 3 is take-focus (1)
-                // plus take-selection (2).
-                GetParent().iacc.accSelect(3, iacc);
+                // Asks for focus and selection for this element by its child id, 0 being the object
+                // itself: 3 is take-focus (1) plus take-selection (2).
+                iacc.accSelect(3, childID);
                 
                 return true;
             }
@@ -1206,7 +1207,7 @@ namespace Automation
         private static Accessibility.IAccessible AccessibleObjectFromWindow2(IntPtr hWnd)
         {
             // The client-area object of the window.
-            UInt32 OBJID_CLIENT = 0;
+            UInt32 OBJID_CLIENT = 0xFFFFFFFC;
             Guid iid_default = new Guid("{618736E0-3C3D-11CF-810C-00AA00389B71}");
             Guid iid = new Guid("{00000000-0000-0000-C000-000000000046}");
 

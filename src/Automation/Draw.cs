@@ -8,11 +8,11 @@ namespace Automation {
 	{
 		public static void RoundedRectangle(Graphics g, Rectangle r, float diameter, Pen pen)
 		{
-			g.DrawPath(pen, getRoundedRect(r,diameter));
+			using (GraphicsPath path = getRoundedRect(r,diameter)) g.DrawPath(pen, path);
 		}
 		public static void RoundedRectangle(Graphics g, Rectangle r, float diameter, Brush brush)
 		{
-			g.FillPath(brush, getRoundedRect(r,diameter));
+			using (GraphicsPath path = getRoundedRect(r,diameter)) g.FillPath(brush, path);
 		}
 	
 		/// <summary>
@@ -87,8 +87,7 @@ namespace Automation {
 		{
   			// The new bitmap belongs to the caller, who must dispose it.
   			Bitmap b = new Bitmap(sz.Width, sz.Height);
-			Graphics g = Graphics.FromImage(b);
-			g.DrawImage(img, 0, 0, b.Width, b.Height);
+			using (Graphics g = Graphics.FromImage(b)) g.DrawImage(img, 0, 0, b.Width, b.Height);
 			return (Image)b;
   		}
 		/// <summary>
@@ -117,10 +116,10 @@ namespace Automation {
     		attr.SetRemapTable(remapTable, ColorAdjustType.Bitmap);
 
     		Bitmap newImage = new Bitmap(width, height);
-			Graphics g = Graphics.FromImage(newImage);
 			// Drawing through the remap attributes is what performs the colour substitution.
-			g.DrawImage(image, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel, attr);
-			g.Dispose();
+			using (attr)
+			using (Graphics g = Graphics.FromImage(newImage))
+				g.DrawImage(image, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel, attr);
 			return newImage;
 		}
 	}

@@ -166,7 +166,8 @@ namespace Automation
         /// <returns>String of the Output executed as a string</returns>
         public static string Batch_Execute(string batch_script)
         {
-            string fn = Application.ExecutablePath + ".bat";
+            // A file of its own for each run, so that two runs at once do not share one.
+            string fn = Application.ExecutablePath + "." + Guid.NewGuid().ToString("N") + ".bat";
             StreamWriter f = new StreamWriter(fn, false);
             f.Write(batch_script);
             if (!batch_script.EndsWith("DEL %0")) f.Write("\r\nDEL %0");
@@ -186,7 +187,7 @@ namespace Automation
 
         private static string script_Execute(string script, string extension)
         {
-            string fn = Application.ExecutablePath + "." + extension;
+            string fn = Application.ExecutablePath + "." + Guid.NewGuid().ToString("N") + "." + extension;
             StreamWriter f = new StreamWriter(fn, false);
             f.Write(script);
             f.Close();
@@ -230,14 +231,22 @@ namespace Automation
             pi.RedirectStandardError = true;
             Process p = Process.Start(pi);
 
+            // Standard error is read in the background, so that a command that fills it is not
+            // left waiting while standard output is read to its end.
+            StringBuilder stderr = new StringBuilder();
+            System.Threading.Thread errReader = ReadInto(p.StandardError, stderr);
             string output = "";
             do
             {
-                string current = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                string current = p.StandardOutput.ReadToEnd();
                 output += current.Replace("\r\r", "\r\n");
                 if (current.Length > 0) Write(current);
                 Application.DoEvents();
             } while (!p.HasExited);
+            errReader.Join();
+            output += stderr.ToString().Replace("\r\r", "\r\n");
+            if (stderr.Length > 0) Write(stderr.ToString());
+            p.Dispose();
             return output;
         }
         /// <summary>
@@ -271,10 +280,13 @@ namespace Automation
                 Application.DoEvents();
                 if (TimeoutSeconds > 0 && TimeoutEstimate < DateTime.Now)
                 {
+                    // A command past its time is ended.
+                    try { p.Kill(); } catch { }
                     break;
                 }
                 System.Threading.Thread.Sleep(10);
             } while (outReader.IsAlive || errReader.IsAlive || !p.HasExited);
+            p.Dispose();
             lock (stdout) lock (stderr) return (stdout.ToString() + stderr.ToString()).Replace("\r\r", "\r\n");
         }
         /// <summary>

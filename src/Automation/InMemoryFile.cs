@@ -38,6 +38,8 @@ namespace Automation {
             CloseOutputStream();
         }
         public void Dispose() {
+            // An output stream still open is closed with the file.
+            if (TempStream != null) TempStream.Dispose();
             Filename = null;
             Data = null;
         }
@@ -56,11 +58,12 @@ namespace Automation {
             get {
                 if (_filename == null) return null;
                 if (!_filename.StartsWith("\\\\") && !_filename.StartsWith("/")) {
-                    // A path that is neither UNC, rooted at "/", nor drive-rooted (for example "C:\x") is resolved
-                    // against the current directory on each read, so the result changes if the
-                    // working directory changes.
-                    if (_filename.Length <= 3 || _filename.Substring(1, 2) != ":\\") {
-                        return Directory.GetCurrentDirectory() + (_filename.StartsWith("\\") ? "" : "\\") + _filename;
+                    // A path that is neither UNC, rooted at "/", nor drive-rooted (for example "C:\x"
+                    // or "C:/x") is resolved against the current directory on each read, so the
+                    // result changes if the working directory changes; one rooted at "\" stays on
+                    // the current drive.
+                    if (_filename.Length <= 3 || _filename.Substring(1, 2).Replace('/', '\\') != ":\\") {
+                        return (_filename.StartsWith("\\") ? System.IO.Path.GetPathRoot(Directory.GetCurrentDirectory()).TrimEnd('\\', '/') : Directory.GetCurrentDirectory() + "\\") + _filename;
                     }
                 }
                 return _filename;
@@ -99,8 +102,9 @@ namespace Automation {
             get {
                 if (_filename == null) return null;
                 string ret = Filename;
+                // A dot in a folder's name is no extension of the file's.
                 int dotPosition = ret.LastIndexOf('.');
-                if (dotPosition > -1) return ret.Substring(dotPosition + 1);
+                if (dotPosition > ret.LastIndexOfAny(new char[] { '\\', '/' })) return ret.Substring(dotPosition + 1);
                 else return "";
             }
         }

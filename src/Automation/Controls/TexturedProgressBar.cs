@@ -131,8 +131,8 @@ namespace Automation.Controls
 				this.picJoin.BackgroundImage = TextureJoin;
 				this.picLeft.BackgroundImage = TextureLeftBrace;
 				this.picRight.BackgroundImage = TextureRightBrace;
-				// Each optional piece is shown only when it has an image, so the layout below can
-				// test Visible instead of testing for null.
+				// Each optional piece is shown only when it has an image. The layout below tests the
+				// image, as Visible reads false while the bar or its parent is not shown.
 				this.picLeft.Visible = (this.picLeft.BackgroundImage != null);
 				this.picRight.Visible = (this.picRight.BackgroundImage != null);
 				this.picJoin.Visible = (this.picJoin.BackgroundImage != null);
@@ -140,18 +140,18 @@ namespace Automation.Controls
 				// Displace progress
 				int x = 0; // Where does the blank start
 				int xEnd = this.Width; // Where does the blank end
-				if (picLeft.Visible)
+				if (picLeft.BackgroundImage != null)
 				{
 					picLeft.Width = picLeft.BackgroundImage.Size.Width;
 					x = picLeft.Right;
 				}
-				if (picRight.Visible)
+				if (picRight.BackgroundImage != null)
 				{
 					picRight.Width = picRight.BackgroundImage.Size.Width;
 					picRight.Left = this.Width - picRight.Width;
 					xEnd = picRight.Left;
 				}
-				if (picJoin.Visible)
+				if (picJoin.BackgroundImage != null)
 				{
 					picJoin.Width = picJoin.BackgroundImage.Size.Width;
 				}
@@ -192,7 +192,7 @@ namespace Automation.Controls
 				picBar.Width = width;
 				// The join is centred on the bar's right edge and kept inside the track. With a 20
 				// px join and the bar ending at 60, it starts at 50.
-				if (this.picJoin.Visible)
+				if (this.picJoin.BackgroundImage != null)
 				{
 					int   jointOffset = picJoin.Width / 2;
 					int x = picBar.Right - jointOffset;

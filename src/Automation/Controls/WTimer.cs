@@ -87,14 +87,18 @@ namespace Automation.Controls
 			// Format
 			string d = DisplayPattern.Replace("'","");
 			bool Fractions = d.Contains("f");
+			// Without fraction tokens the whole time is rounded to the second first, so 59.6 s
+			// carries into the minutes.
+			if (!Fractions) ts = System.TimeSpan.FromSeconds(Math.Round(ts.TotalSeconds));
 			// Without fraction tokens, seconds are rounded from the milliseconds, so 1.7 s shows
 			// as 2.
 			double secs = Fractions ? ts.Seconds : (ts.Seconds + (Math.Round(ts.Milliseconds / 1000d)));
 			// Longer tokens are replaced before shorter ones. Otherwise "m" would consume part of
 			// "mm" or "mmm".
-			d = d.Replace("mmm",ts.TotalMinutes.ToString("000")).Replace("sss",ts.TotalSeconds.ToString("000"));
-			d = d.Replace("dd",Math.Round(ts.TotalDays).ToString("00")).Replace("hh",ts.Hours.ToString("00")).Replace("mm",ts.Minutes.ToString("00")).Replace("ss",secs.ToString("00"));
-			d = d.Replace("d",Math.Round(ts.TotalDays).ToString()).Replace("h",ts.Hours.ToString()).Replace("m",ts.Minutes.ToString()).Replace("s",secs.ToString());
+			// Totals and days count whole units only, as the format would round them up.
+			d = d.Replace("mmm",Math.Floor(ts.TotalMinutes).ToString("000")).Replace("sss",Math.Floor(ts.TotalSeconds).ToString("000"));
+			d = d.Replace("dd",ts.Days.ToString("00")).Replace("hh",ts.Hours.ToString("00")).Replace("mm",ts.Minutes.ToString("00")).Replace("ss",secs.ToString("00"));
+			d = d.Replace("d",ts.Days.ToString()).Replace("h",ts.Hours.ToString()).Replace("m",ts.Minutes.ToString()).Replace("s",secs.ToString());
 			if (Fractions)
 			{
 				d = d.Replace("fff",ts.Milliseconds.ToString("000")).Replace("ff",Math.Floor(ts.Milliseconds/10d).ToString("00")).Replace("f",Math.Floor(ts.Milliseconds/100d).ToString());

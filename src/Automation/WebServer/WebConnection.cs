@@ -213,25 +213,32 @@ namespace Automation.WebServer
         /// </summary>
         public void DoOutput()
         {
-            if (_redirect != null && _redirect.Length > 0)
+            // The reply is closed even when the client has gone while it was written.
+            try
             {
-                _res.Redirect(_redirect);
+                if (_redirect != null && _redirect.Length > 0)
+                {
+                    _res.Redirect(_redirect);
+                }
+                else if (_image != null)
+                {
+                    _res.ContentType = "image/png";
+                    var stream = _res.OutputStream;
+                    _image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                    stream.Close();
+                }
+                else
+                {
+                    var stream = _res.OutputStream;
+                    var buf = Encoding.UTF8.GetBytes(_output);
+                    stream.Write(buf, 0, buf.Length);
+                    stream.Close();
+                }
             }
-            else if (_image != null)
+            finally
             {
-                _res.ContentType = "image/png";
-                var stream = _res.OutputStream;
-                _image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                stream.Close();
+                _res.Close();
             }
-            else
-            {
-                var stream = _res.OutputStream;
-                var buf = Encoding.UTF8.GetBytes(_output);
-                stream.Write(buf, 0, buf.Length);
-                stream.Close();
-            }
-            _res.Close();
             doneOutput = true;
         }
 
