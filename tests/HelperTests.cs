@@ -37,7 +37,7 @@ namespace Tests
             Assert.Empty(InBuilt.BetweenMany("nothing here", "b"));
             Assert.Equal("O''Brien", InBuilt.SanitiseStringForSQL("O'Brien"));
             Assert.Equal("1 ", InBuilt.SanitiseStringForSQL("1 ; drop table x", true));
-            Assert.Equal("a''b ", InBuilt.SanitiseStringForSQL("a'b -- comment", true));
+            Assert.Throws<ArgumentException>(() => InBuilt.SanitiseStringForSQL("1 OR 1=1 -- comment", true));
             Assert.Equal("a;b", InBuilt.SanitiseStringForSQL("a;b", false));
             Assert.Equal("1" + Environment.NewLine + "2" + Environment.NewLine, InBuilt.ArrayToString(new[] { 1, 2 }));
             Assert.Equal("héllo", InBuilt.BytesToString(Encoding.UTF8.GetBytes("héllo")));

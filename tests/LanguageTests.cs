@@ -351,7 +351,7 @@ delete args");
             Assert.False(s.Variables.ContainsKey("other"));
             Assert.True(s.Variables.ContainsKey("App"));
 
-            foreach (string line in new[] { "args = 5", "args += 1", "var App = 1", "set \"args\" = 1", "get args = \"App\"" })
+            foreach (string line in new[] { "args = 5", "args += 1", "var App = 1", "set \"args\" = 1", "get args = \"App\"", "Form App" })
                 Assert.Contains("protected", Assert.Throws<AccessViolationException>(() => Main(line)).Message);
         }
 

@@ -580,6 +580,11 @@ namespace Automation
                 int exploit = copy.IndexOf(";");
                 if (comment > -1) copy = copy.Substring(0, comment);
                 if (exploit > -1 && exploit < copy.Length) copy = copy.Substring(0, exploit);
+                // Only a number stands in a query unquoted; any other text, such as 1 OR 1=1,
+                // would be read as SQL.
+                double number;
+                if (!double.TryParse(copy, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number))
+                    throw new ArgumentException("An unquoted SQL value must be a number", "str");
             }
             return copy.Replace("'", "''");
         }

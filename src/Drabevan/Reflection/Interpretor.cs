@@ -529,6 +529,10 @@ namespace Drabevan.Reflection
                 }
                 throw new KeyNotFoundException("Could not find object of type '" + scriptLine[0] + "'");
             }
+            if (ProtectedVariables.Contains(scriptLine[1]))
+            {
+                throw new AccessViolationException(scriptLine[1] + " is a protected system variable and cannot be overwritten");
+            }
             Variables[scriptLine[1]] = new Reflected(vt);
         }
 
