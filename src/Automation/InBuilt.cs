@@ -496,14 +496,14 @@ namespace Automation
 
                 // Check to see if dont should be don't! Only a word that is a contraction without
                 // its apostrophe gets one, so want and went stay as they are.
-                int wordStart = i;
-                while (wordStart > 0 && char.IsLetter(ltext[wordStart - 1])) wordStart--;
                 if (
                     i + 2 <= ltext.Length &&
-                    i > 0 && ltext.Substring(i, 2) == "nt" &&
-                    Array.IndexOf(new string[] { "do", "does", "did", "ca", "wo", "is", "are", "was", "were", "has", "have", "had", "could", "should", "would", "must", "need", "ai" }, ltext.Substring(wordStart, i - wordStart).ToLower()) > -1)
+                    i > 0 && ltext.Substring(i, 2) == "nt")
                 {
-                    if (i + 2 == ltext.Length || !char.IsLetterOrDigit(ltext[i + 2]))
+                    int wordStart = i;
+                    while (wordStart > 0 && char.IsLetter(ltext[wordStart - 1])) wordStart--;
+                    if ((i + 2 == ltext.Length || !char.IsLetterOrDigit(ltext[i + 2])) &&
+                        Array.IndexOf(new string[] { "do", "does", "did", "ca", "wo", "is", "are", "was", "were", "has", "have", "had", "could", "should", "would", "must", "need", "ai" }, ltext.Substring(wordStart, i - wordStart).ToLower()) > -1)
                     {
                         ltext = ltext.Substring(0, i) + "n't" + (i + 2 < ltext.Length ? ltext.Substring(i + 2): "");
                         ltextchars = ltext.ToCharArray();

@@ -1268,7 +1268,7 @@ namespace Drabevan.Reflection
                 //an operator straight after another one is a sign, as in 3 * -2
                 if (!inQuotes && parenstack == 0 && Array.IndexOf(Operators, scriptSegment[i]) > -1 && i > 0 && Array.IndexOf(Operators, scriptSegment.Substring(0, i).TrimEnd().LastOrDefault()) == -1)
                 {
-                    //split at the loosest binding operator: & before + and -, before * / and %, before ^; the rightmost of equals, but the leftmost ^
+                    //split at the loosest binding operator, the rightmost of equals but the leftmost ^
                     if (split == -1 || Binding(scriptSegment[i]) < Binding(scriptSegment[split]) || (Binding(scriptSegment[i]) == Binding(scriptSegment[split]) && scriptSegment[i] != '^')) { split = i; }
                 }
             }
@@ -1358,6 +1358,9 @@ namespace Drabevan.Reflection
             return InterpretObject(ref re, scriptSegment);
         }
 
+        /// <summary>
+        /// How tightly an operator binds: &amp; loosest, then + and -, then * / and %, then ^.
+        /// </summary>
         private static int Binding(char op)
         {
             return op == '&' ? 0 : op == '+' || op == '-' ? 1 : op == '^' ? 3 : 2;
