@@ -109,6 +109,17 @@ namespace Drabevan.Reflection
         }
 
         /// <summary>
+        /// Throws when a script would overwrite a protected system variable.
+        /// </summary>
+        private void ThrowIfProtected(string varname)
+        {
+            if (ProtectedVariables.Contains(varname))
+            {
+                throw new AccessViolationException(varname + " is a protected system variable and cannot be overwritten");
+            }
+        }
+
+        /// <summary>
         /// Hands back what a member returned, unless it is of a banned class, or is a type that is;
         /// so the ban also holds for what is reached through members, such as GetType().Assembly.
         /// </summary>
@@ -529,10 +540,7 @@ namespace Drabevan.Reflection
                 }
                 throw new KeyNotFoundException("Could not find object of type '" + scriptLine[0] + "'");
             }
-            if (ProtectedVariables.Contains(scriptLine[1]))
-            {
-                throw new AccessViolationException(scriptLine[1] + " is a protected system variable and cannot be overwritten");
-            }
+            ThrowIfProtected(scriptLine[1]);
             Variables[scriptLine[1]] = new Reflected(vt);
         }
 
@@ -568,10 +576,7 @@ namespace Drabevan.Reflection
             {
                 s2 = s1.Split(new char[] { ' ' });
 
-                if (ProtectedVariables.Contains(s2[1]))
-                {
-                    throw new AccessViolationException(s2[1] + " is a protected system variable and cannot be overwritten");
-                }
+                ThrowIfProtected(s2[1]);
 
                 if (s2[0].ToLower() == "var" || s2[0].ToLower() == "dim" || s2[0].ToLower() == "new")
                 {
@@ -586,10 +591,7 @@ namespace Drabevan.Reflection
                 }
             }
 
-            if (ProtectedVariables.Contains(s1))
-            {
-                throw new AccessViolationException(s1 + " is a protected system variable and cannot be overwritten");
-            }
+            ThrowIfProtected(s1);
 
             string[] ArrayDimensions = null;
             //handle array index setting
@@ -671,10 +673,7 @@ namespace Drabevan.Reflection
                     {
                         string varanme_str = InterpretValue(varname).ToString();
                         object val = InterpretValue(obj);
-                        if (ProtectedVariables.Contains(varanme_str))
-                        {
-                            throw new AccessViolationException(varanme_str + " is a protected system variable and cannot be overwritten");
-                        }
+                        ThrowIfProtected(varanme_str);
 
                         if (varanme_str.Contains("[") || varanme_str.Contains("."))
                         {
@@ -687,10 +686,7 @@ namespace Drabevan.Reflection
                     else if (main_argument == "GET")
                     {
                         string varval = InterpretValue(obj).ToString();
-                        if (ProtectedVariables.Contains(varname))
-                        {
-                            throw new AccessViolationException(varname + " is a protected system variable and cannot be overwritten");
-                        }
+                        ThrowIfProtected(varname);
                         SetVariable(varname, GetVariable(varval));
                     }
                 }
