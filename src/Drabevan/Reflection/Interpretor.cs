@@ -44,13 +44,13 @@ namespace Drabevan.Reflection
 
         public bool IsExiting { get; set; }
         public delegate void ScriptExecutedEventHandler(object sender, ScriptExecutedEventArgs e);
-        private ScriptExecutedEventHandler bs;
+        private ScriptExecutedEventHandler scriptExecutedHandlers;
         public event ScriptExecutedEventHandler ScriptExecutedEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { bs += value; }
+            add { scriptExecutedHandlers += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { bs -= value; }
+            remove { scriptExecutedHandlers -= value; }
         }
 
         public class ScriptPreExecuteEventArgs
@@ -66,14 +66,14 @@ namespace Drabevan.Reflection
             }
         }
 
-        public delegate void ScriptPreEexecuteEventHnalder(object sender, ScriptPreExecuteEventArgs e);
-        private ScriptPreEexecuteEventHnalder bt;
-        public event ScriptPreEexecuteEventHnalder ScriptPreExecuteEvent
+        public delegate void ScriptPreExecuteEventHandler(object sender, ScriptPreExecuteEventArgs e);
+        private ScriptPreExecuteEventHandler preExecuteHandlers;
+        public event ScriptPreExecuteEventHandler ScriptPreExecuteEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { bt += value; }
+            add { preExecuteHandlers += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { bt -= value; }
+            remove { preExecuteHandlers -= value; }
         }
 
         public struct FindArrayPartResults
@@ -252,10 +252,10 @@ namespace Drabevan.Reflection
             if (SkipThisLine(ExecutionReference, scriptLine)) { return; }
 
             ScriptExecutedEventArgs sea = new ScriptExecutedEventArgs(scriptLine, ExecutionStates[ExecutionReference].LineNumber - 1,ExecutionReference);
-            if (bt != null)
+            if (preExecuteHandlers != null)
             {
                 ScriptPreExecuteEventArgs spe = new ScriptPreExecuteEventArgs(scriptLine, ExecutionReference);
-                bt(this, spe);
+                preExecuteHandlers(this, spe);
                 if (spe.Cancel) { return;  }
             }
 
@@ -357,16 +357,16 @@ namespace Drabevan.Reflection
                     else
                     {
                         //this indicates that we are probably dealing with a variable declaration
-                        string[] scriptLt = scriptLine.Split(new char[] { ' ' });
-                        if (scriptLt.Length == 2)
+                        string[] scriptWords = scriptLine.Split(new char[] { ' ' });
+                        if (scriptWords.Length == 2)
                         {
                             //declaration
-                            Interpret_VarDec(scriptLt);
+                            Interpret_VarDec(scriptWords);
                         }
                         else
                         {
                             //this is a special case method that can be called without brackets when it has no parameters, for example GC.Collect
-                            Interpret_MethodCall(scriptLt[0] + "()", ref context);
+                            Interpret_MethodCall(scriptWords[0] + "()", ref context);
                         }
                     }
                 }
@@ -388,7 +388,7 @@ namespace Drabevan.Reflection
             }
             finally
             {
-                if (bs != null) { bs(this, sea); } //record this script execution event if the event was requested by the script's owner
+                if (scriptExecutedHandlers != null) { scriptExecutedHandlers(this, sea); } //record this script execution event if the event was requested by the script's owner
             }
         }
 
@@ -671,16 +671,16 @@ namespace Drabevan.Reflection
                 {
                     if (main_argument == "SET")
                     {
-                        string varanme_str = InterpretValue(varname).ToString();
+                        string varname_str = InterpretValue(varname).ToString();
                         object val = InterpretValue(obj);
-                        ThrowIfProtected(varanme_str);
+                        ThrowIfProtected(varname_str);
 
-                        if (varanme_str.Contains("[") || varanme_str.Contains("."))
+                        if (varname_str.Contains("[") || varname_str.Contains("."))
                         {
-                            Interpret(varanme_str + " = " + obj, 9933);
+                            Interpret(varname_str + " = " + obj, 9933);
                         }
                         else {
-                            SetVariable(varanme_str, val);
+                            SetVariable(varname_str, val);
                         }
                     }
                     else if (main_argument == "GET")
@@ -765,12 +765,12 @@ namespace Drabevan.Reflection
             public bool NoElse { get; set; }
         }
 
-        private void Interpret_Break(string scriptLine, int Executionreference)
+        private void Interpret_Break(string scriptLine, int ExecutionReference)
         {
-            ExecutionState state = ExecutionStates[Executionreference];
+            ExecutionState state = ExecutionStates[ExecutionReference];
             if (state.ExecutingBlocks.Count == 0) { throw new InvalidOperationException("Invalid break command. Break must be inside a looping block"); }
             
-            int DrillsRemaining = -1;
+            int LoopsToBreak = -1;
             string BlockTypename = "";
 
             bool AllBlocks = false;
@@ -783,7 +783,7 @@ namespace Drabevan.Reflection
                 int.TryParse(param, out depthn);
                 if (depthn > 0)
                 {
-                    DrillsRemaining = depthn;
+                    LoopsToBreak = depthn;
                 }
                 else
                 {
@@ -797,22 +797,22 @@ namespace Drabevan.Reflection
                     else throw new Exception("Invalid break command. There is no such code block type called \"" + param + "\""); 
                 }
             }
-            else { DrillsRemaining = 1; }
+            else { LoopsToBreak = 1; }
 
-            int toEvalute = DrillsRemaining;
+            int toEvaluate = LoopsToBreak;
             int ix = state.ExecutingBlocks.Count - 1;
-            int rmi = -1;
+            int brokenIdx = -1;
 
             if (AllBlocks)
             {
                 CodeBlock curr = state.ExecutingBlocks[0];
                 curr.Skipped = true;
                 curr.NoElse = true;
-                rmi = 0;
+                brokenIdx = 0;
             }
             else
             {
-                while (ix > -1 && (toEvalute > 0 || BlockTypename.Length > 0))
+                while (ix > -1 && (toEvaluate > 0 || BlockTypename.Length > 0))
                 {
                     CodeBlock c = state.ExecutingBlocks[ix];
                     if (!(c.Skipped))
@@ -821,31 +821,31 @@ namespace Drabevan.Reflection
                         {
                             c.Skipped = true;
                             c.NoElse = true;
-                            toEvalute--;
+                            toEvaluate--;
                             BlockTypename = "";
-                            rmi = ix;
+                            brokenIdx = ix;
                         }
-                        else if (toEvalute > 0 && IsLoopBlock(c.BlockType))
+                        else if (toEvaluate > 0 && IsLoopBlock(c.BlockType))
                         {
                             c.Skipped = true;
                             c.NoElse = true;
-                            toEvalute--;
+                            toEvaluate--;
                             BlockTypename = "";
-                            rmi = ix;
+                            brokenIdx = ix;
                         }
                     }
                     ix--;
                 }
             }
 
-            if (rmi != -1 && (rmi + 1) < state.ExecutingBlocks.Count)
+            if (brokenIdx != -1 && (brokenIdx + 1) < state.ExecutingBlocks.Count)
             {
-                state.BlocksSkipped += state.ExecutingBlocks.Count - (rmi + 1);
-                state.ExecutingBlocks.RemoveRange(rmi + 1, state.ExecutingBlocks.Count - (rmi + 1));
+                state.BlocksSkipped += state.ExecutingBlocks.Count - (brokenIdx + 1);
+                state.ExecutingBlocks.RemoveRange(brokenIdx + 1, state.ExecutingBlocks.Count - (brokenIdx + 1));
             }
 
             if (BlockTypename.Length > 0) { throw new Exception("Invalid break command. Execution is not currently inside a \"" + BlockTypename + "\" block"); }
-            if (toEvalute > 0) { throw new Exception("Invalid break command. Execution is not " + DrillsRemaining + " loops deep."); }
+            if (toEvaluate > 0) { throw new Exception("Invalid break command. Execution is not " + LoopsToBreak + " loops deep."); }
         }
 
         private bool IsLoopBlock(CodeBlockType cbt)

@@ -346,20 +346,20 @@ namespace Drabevan.Reflection {
 			if(offset > -1){
 				string TypeName = name.Substring(0,offset);
 				List<Type> typeArgs = new List<Type>();
-				int junk = offset;
-				int precedence = 0;
-				for(int i = junk; i < name.Length; i++){
+				int argStart = offset;
+				int depth = 0;
+				for(int i = argStart; i < name.Length; i++){
 					char c = name[i];
 					switch(c){
 						case '<' : 
-							precedence++;
+							depth++;
 							break;
 						case '>' : 
-							precedence--;
-							if(precedence == 0){
-								string arg = name.Substring(junk+1,i-junk-1);
+							depth--;
+							if(depth == 0){
+								string arg = name.Substring(argStart+1,i-argStart-1);
 								typeArgs.Add(FindObjectType(arg.Trim()));
-								junk = i;
+								argStart = i;
 								// Setting i past the end ends the loop once the outer closing '>'
 								// has been found.
 								i = name.Length;
@@ -368,10 +368,10 @@ namespace Drabevan.Reflection {
 							}
 							break;
 						case ',' : 
-							if(precedence == 1){
-								string arg = name.Substring(junk+1,i-junk-1);
+							if(depth == 1){
+								string arg = name.Substring(argStart+1,i-argStart-1);
 								typeArgs.Add(FindObjectType(arg.Trim()));
-								junk = i;
+								argStart = i;
 							}
 							break;
 					}

@@ -304,11 +304,11 @@ namespace Drabevan.Reflection
                     List<string> names = new List<string>();
                     List<Type> types = new List<Type>();
 
-                    // The header needs an "="; "#Name" with no "=" makes sss[1] throw.
-                    string[] sss = line.Split(new char[] { '=' });
-                    string[] pss = sss[1].Split(new char[] { ',' });
-                    cur_event.Name = sss[0].Substring(1);
-                    foreach (string p in pss)
+                    // The header needs an "="; "#Name" with no "=" makes headerParts[1] throw.
+                    string[] headerParts = line.Split(new char[] { '=' });
+                    string[] paramList = headerParts[1].Split(new char[] { ',' });
+                    cur_event.Name = headerParts[0].Substring(1);
+                    foreach (string p in paramList)
                     {
                         string[] parts = p.Split(new char[] { ' ' });
                         // Parameter entries without a space-separated type and name, such as an
