@@ -698,7 +698,7 @@ namespace Drabevan.Reflection
         private void Interpret_Exec(string scriptLine, int ExecutionReference)
         {
             string s = InterpretValue(scriptLine.Substring(scriptLine.IndexOf(' ') + 1)).ToString();
-            string[] sLines = s.Replace("\n", "\r").Replace("\r\r", "\r").Split(new char[] { '\r' }); ;
+            string[] sLines = s.Replace("\n", "\r").Replace("\r\r", "\r").Split(new char[] { '\r' });
             int NewReference = ExecutionReference + 11; //just knock the reference up a bit to allow for break; calling and starts of blocks
             foreach (string line in sLines)
             {
@@ -1176,7 +1176,7 @@ namespace Drabevan.Reflection
                         int to = condition.IndexOf("=");
                         int from = condition.IndexOf(" to ", to);
                         string[] sc = new string[6];
-                        string[] sp = condition.Replace("=", " = ").Replace("  ", " ").Split(new char[] { ' ' }); ;
+                        string[] sp = condition.Replace("=", " = ").Replace("  ", " ").Split(new char[] { ' ' });
                         sc[0] = sp[0]; //type, e.g. var or int
                         sc[1] = sp[1]; //iterating variable name
                         sc[3] = condition.Substring(to + 1, from - to - 1).Trim(); //starting value, e.g.  for a = 3 to 5, we want to grab the 3

@@ -251,7 +251,6 @@ namespace Drabevan.Reflection {
 				while(type == null && i < AdditionalNamespacesToSearch.Count){
 					type = Type.GetType(AdditionalNamespacesToSearch[i++] + "." + name, false, true);
 				}
-				i = 0;
 			}
 			if(type == null){
 				type = FindObjectTypeShorthand(name);
