@@ -94,9 +94,9 @@ namespace Automation.Controls
 			this.Name = "TexturedProgressBar";
 			this.Size = new System.Drawing.Size(295, 35);
 			this.Load += new System.EventHandler(this.TexturedProgressBarLoad);
-			this.BackColorChanged += new System.EventHandler(this.LdProgressBarBackColorChanged);
-			this.ForeColorChanged += new System.EventHandler(this.LdProgressBarForeColorChanged);
-			this.SizeChanged += new System.EventHandler(this.LdProgressBarSizeChanged);
+			this.BackColorChanged += new System.EventHandler(this.TexturedProgressBarBackColorChanged);
+			this.ForeColorChanged += new System.EventHandler(this.TexturedProgressBarForeColorChanged);
+			this.SizeChanged += new System.EventHandler(this.TexturedProgressBarSizeChanged);
 			((System.ComponentModel.ISupportInitialize)(this.picLeft)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.picBar)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.picJoin)).EndInit();

@@ -206,15 +206,15 @@ namespace Automation.Controls
 			catch
 			{}
 		}
-		void LdProgressBarBackColorChanged(object sender, EventArgs e)
+		void TexturedProgressBarBackColorChanged(object sender, EventArgs e)
 		{
 			SetProperties();
 		}
-		void LdProgressBarForeColorChanged(object sender, EventArgs e)
+		void TexturedProgressBarForeColorChanged(object sender, EventArgs e)
 		{
 			SetProperties();
 		}
-		void LdProgressBarSizeChanged(object sender, EventArgs e)
+		void TexturedProgressBarSizeChanged(object sender, EventArgs e)
 		{
 			SetProperties();
 		}
