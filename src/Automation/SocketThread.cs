@@ -25,21 +25,21 @@ namespace Automation
 		
 		
 		List<byte> reading=new List<byte>();
-		List<byte> sendQH=new List<byte>();
-		List<byte[]> sendQD=new List<byte[]>();
+		List<byte> sendQueueHeaders=new List<byte>();
+		List<byte[]> sendQueueData=new List<byte[]>();
 		
 		const int BufferSize=1024;
 		const int HeaderSize=5;//Byte-Version-UInt32
 		
 		Socket sock;
-		TcpListener ear;
+		TcpListener listener;
 		
 		Thread thread;
 		int _wait=10;
 		bool running;
-		UInt32 szData=0;
+		UInt32 dataSize=0;
 		
-		object key=new object();
+		object syncRoot=new object();
 		
 		DateTime lastReceive;
 		
@@ -82,9 +82,9 @@ namespace Automation
 			get
 			{
 				int count=0;
-				lock(key)
+				lock(syncRoot)
 				{
-					count=sendQH.Count;
+					count=sendQueueHeaders.Count;
 				}
 				return count;
 			}
@@ -96,7 +96,7 @@ namespace Automation
 			get
 			{
 				int performance=0;
-				lock(key)
+				lock(syncRoot)
 				{
 					performance=_wait;
 				}
@@ -104,7 +104,7 @@ namespace Automation
 			}
 			set
 			{
-				lock(key)
+				lock(syncRoot)
 				{
 					_wait=value;
 				}
@@ -119,7 +119,7 @@ namespace Automation
 		
 		public SocketThread(TcpListener listener)
 		{
-			ear=listener;
+			this.listener=listener;
 		}
 		
 		public static SocketThread NewConnect(string hostname,int port)
@@ -160,7 +160,7 @@ namespace Automation
 		}
 		public void Stop()
 		{
-			lock(key)
+			lock(syncRoot)
 			{
 				if(!running)
 					return;
@@ -174,10 +174,10 @@ namespace Automation
 				sock.Close();
 				sock=null;
 			}
-			if(ear!=null)
+			if(listener!=null)
 			{
-				ear.Stop();
-				ear=null;
+				listener.Stop();
+				listener=null;
 			}
 		}
 		
@@ -196,11 +196,11 @@ namespace Automation
 				{
 					_Receive();
 					_Send();
-				}else if(ear!=null)
+				}else if(listener!=null)
 				{
 					_Listen();
 				}
-				lock(key)
+				lock(syncRoot)
 				{
 					if(!running)
 					{
@@ -219,9 +219,9 @@ namespace Automation
 		{
 			if(ClientConnected!=null)
 			{
-				while(ear.Pending())
+				while(listener.Pending())
 				{
-					SocketThread st=new SocketThread(ear.AcceptSocket());
+					SocketThread st=new SocketThread(listener.AcceptSocket());
 					ClientConnected(this,st);
 				}
 			}
@@ -257,10 +257,10 @@ namespace Automation
 		}
 		public void Send(byte Header,byte[] Data)
 		{
-			lock(key)
+			lock(syncRoot)
 			{
-				sendQH.Add(Header);
-				sendQD.Add(Data);
+				sendQueueHeaders.Add(Header);
+				sendQueueData.Add(Data);
 			}
 		}
 		void _Send()
@@ -268,21 +268,21 @@ namespace Automation
 			int count_requests=0;
 			byte tryheader;
 			byte[] trydata;
-			lock(key)
+			lock(syncRoot)
 			{
-				count_requests=sendQH.Count;
+				count_requests=sendQueueHeaders.Count;
 			}
 			while(count_requests > 0)
 			{
 				count_requests--;
-				lock(key)
+				lock(syncRoot)
 				{
-					if(sendQH.Count==0)
+					if(sendQueueHeaders.Count==0)
 						break;
-					tryheader=sendQH[0];
-					trydata=sendQD[0];
-					sendQH.RemoveAt(0);
-					sendQD.RemoveAt(0);
+					tryheader=sendQueueHeaders[0];
+					trydata=sendQueueData[0];
+					sendQueueHeaders.RemoveAt(0);
+					sendQueueData.RemoveAt(0);
 				}
 				try{
 					_Send(tryheader,trydata);
@@ -297,10 +297,10 @@ namespace Automation
 		}
 		void _Send(byte Header,byte[] Data)
 		{
-			byte[] body=new byte[5+Data.Length];
+			byte[] body=new byte[HeaderSize+Data.Length];
 			body[0]=Header;
 			Array.Copy(BitConverter.GetBytes((UInt32)Data.Length),0,body,1,4);
-			Array.Copy(Data,0,body,5,Data.Length);
+			Array.Copy(Data,0,body,HeaderSize,Data.Length);
 			sock.Send(body,body.Length,SocketFlags.None);
 		}
 		void RaisePacket()
@@ -308,21 +308,21 @@ namespace Automation
 			bool go_on=(PacketReceived==null?false:true);
 			while(go_on)
 			{
-				if(szData==0 && reading.Count >= 5)
+				if(dataSize==0 && reading.Count >= HeaderSize)
 				{
-					szData=BitConverter.ToUInt32(reading.GetRange(0,5).ToArray(),1);
+					dataSize=BitConverter.ToUInt32(reading.GetRange(0,HeaderSize).ToArray(),1);
 				}
-				//an empty packet keeps szData at 0, and is complete with its header alone
-				if(reading.Count >= szData+5)
+				//an empty packet keeps dataSize at 0, and is complete with its header alone
+				if(reading.Count >= dataSize+HeaderSize)
 				{
 					Packet pkt=new Packet();
 					pkt.Source=this;
 					pkt.Received=DateTime.Now;
-					pkt.Data=reading.GetRange(5,(int)szData).ToArray();
+					pkt.Data=reading.GetRange(HeaderSize,(int)dataSize).ToArray();
 					pkt.Header=reading[0];
 					lastReceive=DateTime.Now;
-					reading.RemoveRange(0,(int)szData+5);
-					szData=0;
+					reading.RemoveRange(0,(int)dataSize+HeaderSize);
+					dataSize=0;
 					if(PacketReceived!=null)
 					{
 						PacketReceived(this,pkt);
