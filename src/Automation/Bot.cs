@@ -809,7 +809,7 @@ namespace Automation
             }
         }
 
-        private const char pathseperator = '>';
+        private const char pathSeparator = '>';
 
         private Accessibility.IAccessible iacc;
         private int childID;
@@ -874,7 +874,7 @@ namespace Automation
         {
             // Simple elements addressed by child id cannot have children.
             if (childID > 0) return new MSAA[0]; // get children of a child? pfft!
-            MSAA[] wtn;
+            MSAA[] result;
             try
             {
                 object[] rawChildren = new object[iacc.accChildCount];
@@ -891,10 +891,10 @@ namespace Automation
                         if (c != null) obj.Add(c);
                     }
                 }
-                wtn = obj.ToArray();
+                result = obj.ToArray();
             }
-            catch { wtn = new MSAA[0]; }
-            return wtn;
+            catch { result = new MSAA[0]; }
+            return result;
         }
         public List<MSAA> GetAllChildren()
         {
@@ -904,8 +904,8 @@ namespace Automation
         }
         private void _GetAllChildren(MSAA obj, ref List<MSAA> lst)
         {
-            MSAA[] handes = obj.GetChildren();
-            foreach (MSAA mo in handes)
+            MSAA[] children = obj.GetChildren();
+            foreach (MSAA mo in children)
             {
                 lst.Add(mo);
                 _GetAllChildren(mo, ref lst);
@@ -964,7 +964,7 @@ namespace Automation
             if (!casesensitive) name = name.ToLower();
             MSAA[] children = GetChildren();
             int i = 0;
-            MSAA wtn = null;
+            MSAA result = null;
             foreach (MSAA comp in children)
             {
                 if (comp != null)
@@ -981,15 +981,15 @@ namespace Automation
                                 return comp;
                             }
                             else
-                                wtn = comp;
+                                result = comp;
                         }
                         else if (index == i)
-                            wtn = comp;
+                            result = comp;
                     }
                 }
                 ++i;
             }
-            return wtn;
+            return result;
         }
         /// <summary>
         /// A named element with no value gives an empty string rather than null. An address that
@@ -1145,7 +1145,7 @@ namespace Automation
         /// </summary>
         public static object[] AddressFromString(string path)
         {
-            string[] steps = path.Split(pathseperator);
+            string[] steps = path.Split(pathSeparator);
             object[] ret = new object[steps.Length];
             for (int i = 0; i < steps.Length; ++i)
             {
@@ -1181,26 +1181,26 @@ namespace Automation
         /// </summary>
         public static string AddressToString(object[] path)
         {
-            string wtn = "";
+            string result = "";
             foreach (object str in path)
             {
-                wtn += '>';
+                result += pathSeparator;
                 if (str is int)
-                    wtn += str;
+                    result += str;
                 else if (str is object[])
                 {
                     string ss = (string)((object[])str)[0];
                     int ii = (int)((object[])str)[1];
-                    wtn += "\"" + ss + "\"[" + ii + "]";
+                    result += "\"" + ss + "\"[" + ii + "]";
                 }
                 else
                 {
                     string ss = (string)str;
-                    wtn += "\"" + ss + "\"";
+                    result += "\"" + ss + "\"";
                 }
             }
-            if (wtn.Length > 0)
-                return wtn.Substring(1);
+            if (result.Length > 0)
+                return result.Substring(1);
             else return string.Empty;
         }
 
