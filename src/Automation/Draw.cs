@@ -88,7 +88,7 @@ namespace Automation {
   			// The new bitmap belongs to the caller, who must dispose it.
   			Bitmap b = new Bitmap(sz.Width, sz.Height);
 			using (Graphics g = Graphics.FromImage(b)) g.DrawImage(img, 0, 0, b.Width, b.Height);
-			return (Image)b;
+			return b;
   		}
 		/// <summary>
 		/// Changes certain shades of one color into the first shade of another color

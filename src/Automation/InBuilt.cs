@@ -141,7 +141,7 @@ namespace Automation
 				Graphics gfxScreenshot = Graphics.FromImage(main_image);
 				gfxScreenshot.CopyFromScreen(scr.Bounds.Location, new Point(0, 0), scr.Bounds.Size);
 				
-				List<Rectangle> mini_results = FindImageWithinImage((Bitmap)main_image, search_image, OneResult);
+				List<Rectangle> mini_results = FindImageWithinImage(main_image, search_image, OneResult);
 				foreach(Rectangle r in mini_results)
 				{
 					Rectangle t = r;
@@ -624,7 +624,7 @@ namespace Automation
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             ms.Write(data, 0, data.Length);
             ms.Position = 0;
-            string MD5Hash = ComputeMD5Hash((System.IO.Stream)ms);
+            string MD5Hash = ComputeMD5Hash(ms);
             
             ms.Close();
             ms.Dispose();
