@@ -44,17 +44,17 @@ namespace Automation
             else
                 appID = App.id;
 
-            constr(MethodName, InputParam, ReturnParamNames);
+            StartThread(MethodName, InputParam, ReturnParamNames);
         }
 
         public WeeThread(string MethodName, object[] InputParam, string[] ReturnParamNames)
         {
             appID = VirtualExecutable.Instance.InstanceID;
             
-            constr(MethodName, InputParam, ReturnParamNames);
+            StartThread(MethodName, InputParam, ReturnParamNames);
         }
 
-        private void constr(string MethodName, object[] InputParam, string[] ReturnParamNames)
+        private void StartThread(string MethodName, object[] InputParam, string[] ReturnParamNames)
         {
             // Blocks the caller, polling every 50 ms, until a tracked thread finishes or is
             // aborted. The list is shared by every thread, so each use of it holds its lock.
@@ -180,12 +180,12 @@ namespace Automation
         /// All shared values and log writes use one lock, so a slow log write also delays reads.
         /// </summary>
         private static Dictionary<string, object> thread_objects = new Dictionary<string, object>();
-        private static object lock_msg = new object();
+        private static object sharedLock = new object();
 
         //Get Shared Variables
         public static void Write_ThreadSafe_String(string Key, string Value)
         {
-            lock (lock_msg)
+            lock (sharedLock)
             {
                 if (thread_objects.ContainsKey(Key))
                     thread_objects[Key] = Value;
@@ -196,7 +196,7 @@ namespace Automation
 
         public static void Write_ThreadSafe_Integer(string Key, int Value)
         {
-            lock (lock_msg)
+            lock (sharedLock)
             {
                 if (thread_objects.ContainsKey(Key))
                     thread_objects[Key] =Value;
@@ -207,7 +207,7 @@ namespace Automation
 
         public static void Write_ThreadSafe_Variable(string Key, object Value)
         {
-            lock (lock_msg)
+            lock (sharedLock)
             {
                 if (thread_objects.ContainsKey(Key))
                     thread_objects[Key] =Value;
@@ -221,7 +221,7 @@ namespace Automation
         /// </summary>
         public static string Read_ThreadSafe_String(string Key)
         {
-            lock (lock_msg)
+            lock (sharedLock)
             {
                 if (thread_objects.ContainsKey(Key))
                     return (string)thread_objects[Key];
@@ -232,7 +232,7 @@ namespace Automation
 
         public static int Read_ThreadSafe_Integer(string Key)
         {
-            lock (lock_msg)
+            lock (sharedLock)
             {
                 if (thread_objects.ContainsKey(Key))
                     return (int)thread_objects[Key];
@@ -243,7 +243,7 @@ namespace Automation
 
         public static object Read_ThreadSafe_Variable(string Key)
         {
-            lock (lock_msg)
+            lock (sharedLock)
             {
                 if (thread_objects.ContainsKey(Key))
                     return thread_objects[Key];
@@ -254,7 +254,7 @@ namespace Automation
 
         public static void ThreadSafe_LogToFile(InMemoryFile LogFile, string Message, bool newline)
         {
-            lock (lock_msg)
+            lock (sharedLock)
             {
                 var file = new System.IO.StreamWriter(LogFile.Filename, true);
 
