@@ -199,7 +199,7 @@ namespace Automation {
             return (FileInfo)info;
         }
 
-        private FileVersionInfo getexeInfo() {
+        private FileVersionInfo getExeInfo() {
             if (Filename == null) throw new NotSupportedException("File Information not available for files held entirely in memory, this can only be used when the InMemoryFile object is instantiated from a filename");
             if (exeinfo == null) exeinfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(Filename);
             return (FileVersionInfo)exeinfo;
@@ -220,7 +220,7 @@ namespace Automation {
         /// <summary>
         /// Version information for this file, if available
         /// </summary>
-        public FileVersionInfo ExecutableInfo { get { return getexeInfo(); } }
+        public FileVersionInfo ExecutableInfo { get { return getExeInfo(); } }
         /// <summary>
         /// Size of this file in Bytes
         /// </summary>
