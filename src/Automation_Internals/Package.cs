@@ -55,10 +55,10 @@ namespace Automation_Internals
 		}
 		void _loadBytes(byte[] data)
 		{
-			MemoryStream fs=new MemoryStream(data);
-			_loadStream(fs);
-			fs.Close();
-			fs.Dispose();
+			MemoryStream ms=new MemoryStream(data);
+			_loadStream(ms);
+			ms.Close();
+			ms.Dispose();
 		}
 		/// <summary>
 		/// Reads until count bytes are in, as one Read may hand back fewer.
@@ -75,41 +75,38 @@ namespace Automation_Internals
 		void _loadStream(Stream strm)
 		{
 			GZipStream gs=new GZipStream(strm,CompressionMode.Decompress,true);
-			byte[] sData=new byte[4];
+			byte[] sizeBytes=new byte[4];
 			
-			_read(gs,sData,0,4);
-			int size=BitConverter.ToInt32(sData,0);
+			_read(gs,sizeBytes,0,4);
+			int size=BitConverter.ToInt32(sizeBytes,0);
 			byte[] uuidData=new byte[size];
 			_read(gs,uuidData,0,size);
-			string uuid=Encoding.UTF8.GetString(uuidData);
-			GUID=uuid;
+			GUID=Encoding.UTF8.GetString(uuidData);
 			
-			byte[] password=InBuilt.PasswordToKey(GUID);
+			byte[] key=InBuilt.PasswordToKey(GUID);
 			
-			_read(gs,sData,0,4);
-			size=BitConverter.ToInt32(sData,0);
+			_read(gs,sizeBytes,0,4);
+			size=BitConverter.ToInt32(sizeBytes,0);
 			byte[] scriptData=new byte[size];
 			_read(gs,scriptData,0,size);
-			scriptData=InBuilt.EncryptData(scriptData,password);
-			string script=Encoding.UTF8.GetString(scriptData);
-			Script=script;
+			scriptData=InBuilt.EncryptData(scriptData,key);
+			Script=Encoding.UTF8.GetString(scriptData);
 			
-			if(gs.ReadByte()==(int)1)
+			if(gs.ReadByte()==1)
 			{
-				_read(gs,sData,0,4);
-				size=BitConverter.ToInt32(sData,0);
+				_read(gs,sizeBytes,0,4);
+				size=BitConverter.ToInt32(sizeBytes,0);
 				byte[] htmlData=new byte[size];
 				_read(gs,htmlData,0,size);
-				htmlData=InBuilt.EncryptData(htmlData,password);
-				string html=Encoding.UTF8.GetString(htmlData);
-				PreHTML=html;
+				htmlData=InBuilt.EncryptData(htmlData,key);
+				PreHTML=Encoding.UTF8.GetString(htmlData);
 			}
 			
-			_read(gs,sData,0,4);
-			size=BitConverter.ToInt32(sData,0);
+			_read(gs,sizeBytes,0,4);
+			size=BitConverter.ToInt32(sizeBytes,0);
 			embeddedResourceData=new byte[size];
 			_read(gs,embeddedResourceData,0,size);
-			embeddedResourceData=InBuilt.EncryptData(embeddedResourceData,password);
+			embeddedResourceData=InBuilt.EncryptData(embeddedResourceData,key);
 			
 			Attributes=(Dictionary<string,object>)Serializer.DeSerializeObject(gs);
 			
@@ -134,28 +131,28 @@ namespace Automation_Internals
 			byte[] uuid=Encoding.UTF8.GetBytes(GUID);
 			WriteToStream(gs,BitConverter.GetBytes(uuid.Length));
 			WriteToStream(gs,uuid);
-			byte[] password=InBuilt.PasswordToKey(GUID);
+			byte[] key=InBuilt.PasswordToKey(GUID);
 			byte[] script=Encoding.UTF8.GetBytes(Script);
 			WriteToStream(gs,BitConverter.GetBytes(script.Length));
-			WriteToStream(gs,InBuilt.EncryptData(script,password));
+			WriteToStream(gs,InBuilt.EncryptData(script,key));
 			if(PreHTML!=null)
 			{
-				gs.WriteByte((byte)1);
+				gs.WriteByte(1);
 				byte[] html=Encoding.UTF8.GetBytes(PreHTML);
 				WriteToStream(gs,BitConverter.GetBytes(html.Length));
-				WriteToStream(gs,InBuilt.EncryptData(html,password));
+				WriteToStream(gs,InBuilt.EncryptData(html,key));
 			}
 			else
 			{
-				gs.WriteByte((byte)0);
+				gs.WriteByte(0);
 			}
 			WriteToStream(gs,BitConverter.GetBytes(embeddedResourceData.Length));
-			WriteToStream(gs,InBuilt.EncryptData(embeddedResourceData,password));
+			WriteToStream(gs,InBuilt.EncryptData(embeddedResourceData,key));
 			
 			Serializer.SerializeObject(gs,Attributes);
 			
 			if(referencedDLLs!=null){
-				gs.WriteByte((byte)255);
+				gs.WriteByte(255);
 				Serializer.SerializeObject(gs,referencedDLLs);
 			}else{
 				gs.WriteByte((byte)DateTime.Now.Second);
