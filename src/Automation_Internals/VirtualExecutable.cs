@@ -62,7 +62,6 @@ namespace Automation_Internals
         private List<object> ReturnParamValues = new List<object>();
         private object subLock = new object();
 
-        #region move to external map
         /// <summary>
         /// Setting this reaches the main script and every isolated interpreter that is currently
         /// running. A failure on one isolated interpreter is ignored so the others are still
@@ -80,7 +79,6 @@ namespace Automation_Internals
                 }
             }
         }
-        #endregion
 
         #region constructor overloads
         public VirtualExecutable(string[] args)
@@ -440,12 +438,12 @@ namespace Automation_Internals
             }
         }
 
-        private void LoadReferencedDLLs(object[] obj)
+        private void LoadReferencedDLLs(object[] libraries)
         {
-            for (int i = 0; i < obj.Length; i += 2)
+            for (int i = 0; i < libraries.Length; i += 2)
             {
-                byte[] dll = (byte[])obj[i];
-                List<string> imports = (List<string>)obj[i + 1];
+                byte[] dll = (byte[])libraries[i];
+                List<string> imports = (List<string>)libraries[i + 1];
                 Reflector.ImportAssembly(System.Reflection.Assembly.Load(dll), imports);
             }
         }
