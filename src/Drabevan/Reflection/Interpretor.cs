@@ -660,8 +660,8 @@ namespace Drabevan.Reflection
         {
             int eqIdx = scriptLine.IndexOf('=');
             string main_argument = scriptLine.Split(new char[] { ' ' })[0].ToUpper();
-            string argsgood = "dynamic set argument must be in the following format\r\n\r\nSET \"variable_name_as_code\" = \"variable value\"";
-            if (main_argument == "GET") { argsgood = "dynamic get argument must be in the following format\r\n\r\nGET variable_destination = \"variable_name_as_code\""; }
+            string usage = "dynamic set argument must be in the following format\r\n\r\nSET \"variable_name_as_code\" = \"variable value\"";
+            if (main_argument == "GET") { usage = "dynamic get argument must be in the following format\r\n\r\nGET variable_destination = \"variable_name_as_code\""; }
 
             if (eqIdx > -1)
             {
@@ -690,9 +690,9 @@ namespace Drabevan.Reflection
                         SetVariable(varname, GetVariable(varval));
                     }
                 }
-                else { throw new FormatException(argsgood); }
+                else { throw new FormatException(usage); }
             }
-            else { throw new FormatException(argsgood); }
+            else { throw new FormatException(usage); }
         }
 
         private void Interpret_Exec(string scriptLine, int ExecutionReference)
@@ -1543,13 +1543,13 @@ namespace Drabevan.Reflection
         {
             try
             {
-                FindArrayPartResults fads = FindArrayPart(scriptSegment);
-                Reflected _context = new Reflected(InterpretObject(ref context, fads.scriptLeft));
+                FindArrayPartResults arrayPart = FindArrayPart(scriptSegment);
+                Reflected _context = new Reflected(InterpretObject(ref context, arrayPart.scriptLeft));
 
-                object[] parms = new object[fads.ArrayDimensions.Length];
+                object[] parms = new object[arrayPart.ArrayDimensions.Length];
                 for (int i = 0; i < parms.Length; i++)
                 {
-                    parms[i] = InterpretValue(fads.ArrayDimensions[i]);
+                    parms[i] = InterpretValue(arrayPart.ArrayDimensions[i]);
                 }
                 object result = null;
                 if (_context.HasMember("GetValue"))
